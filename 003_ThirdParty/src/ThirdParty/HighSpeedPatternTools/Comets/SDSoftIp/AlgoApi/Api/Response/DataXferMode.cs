@@ -1,0 +1,8 @@
+namespace AlgoApi
+{
+    public enum DataXferMode
+    {
+        Sdr = 0,
+        Ddr = 1
+    };
+}
