@@ -311,7 +311,7 @@ namespace DorvaTix.SuperAlgo
                     }
                     break;
 
-                case JobOperation.ReProgram:
+                case JobOperation.Verify:
                     {
                         this.VerifyStatusRegister(false);
                     }

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Collections.ObjectModel;
 
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.Utilities;
-using DataIO.Viper.ViiInterface;
 using AlgoFoundation;
 using AlgoApi;
 using DataIO.Logger;
@@ -78,7 +76,7 @@ namespace DorvaTix.StdOperations
 
             initialized = true;
 
-           _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_EXPECT);
+           _api.SetCrcLoadValue(0x00u, DutCrcMode.CrcOnWrite);
         }
 
         /// <summary>
@@ -92,7 +90,7 @@ namespace DorvaTix.StdOperations
 
             if (resp.Fail)
             {
-                _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_DEFAULT);
+                _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.InvalidSettings, string.Format("{0} Program: {1} - {2}", _regionName, slice.SliceOffset, resp.ResponseString));
             }
@@ -107,7 +105,7 @@ namespace DorvaTix.StdOperations
             spiApiResponse resp = ((AlgoFpgaApi)_api).EndVerifyData(9000);
             if (resp.Fail)
             {
-                _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_DEFAULT);
+                _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.InvalidSettings, string.Format("{0} Program {1} - Status:0x{2:X8}", _regionName, resp.ResponseString, resp.ResponseValue));
             }
@@ -131,7 +129,7 @@ namespace DorvaTix.StdOperations
             initialized = false;
 
             long crc32 = _api.GetCrcResultRegisterValue();
-            _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_DEFAULT);
+            _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
             if (rangeCrc.Length > 0)
             {
                 long expectedCrc32 = rangeCrc[0];
@@ -239,7 +237,7 @@ namespace DorvaTix.StdOperations
 
             initialized = true;
 
-            _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_ACTUAL);
+            _api.SetCrcLoadValue(0x00u, DutCrcMode.CrcOnRead);
         }
 
         /// <summary>
@@ -262,7 +260,7 @@ namespace DorvaTix.StdOperations
 
             if (resp.Fail)
             {
-                _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_DEFAULT);
+                _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.VerifyFailed, string.Format("{0} Verify: {1} - {2}", _regionName, slice.SliceOffset, resp.ResponseString));
             }
@@ -297,7 +295,7 @@ namespace DorvaTix.StdOperations
                         }
                     }
                 }
-                _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_DEFAULT);
+                _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.VerifyFailed, string.Format("{0} Verify {1}", _regionName, resp.ResponseString));
             }
@@ -323,7 +321,7 @@ namespace DorvaTix.StdOperations
 
             long crc32 = _api.GetCrcResultRegisterValue();
 
-           _api.SetCrcLoadValue(0x00u, DutCrcMode.DUT_CRC_DEFAULT);
+           _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
 
             if (rangeCrc.Length > 0)
             {
@@ -688,7 +686,7 @@ namespace DorvaTix.StdOperations
             }
             apiResponseDetails resp = _api.ReadSpecialData(0x9F, sz, 10, 0);
             Logger.Info(_api.CreateStringFromBuffer("ID String: ", resp.ResponseData));
-            if (resp.Status != spiApiResponseStatus.SPI_API_RESPONSE_OK)
+            if (resp.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.IdCheckFailed, "Device ID Error !!! ");
             }
@@ -1010,7 +1008,7 @@ namespace DorvaTix.StdOperations
             byte[] commandDetails = { 0x4B, 0x00, 0x00, 0x00, 0xFF };
             apiResponseDetails resp = _api.ReadSpecialMemory(commandDetails, 16, 4, 8, 0x01);
             Logger.Info(_api.CreateStringFromBuffer("Unique ID from device: ", resp.ResponseData));
-            if (resp.Status != spiApiResponseStatus.SPI_API_RESPONSE_OK) 
+            if (resp.Status != spiApiResponseStatus.Success) 
             {
                 throw new ViperException(ErrorCodes.IdCheckFailed, "Read Unique ID Error !!! ");
             }

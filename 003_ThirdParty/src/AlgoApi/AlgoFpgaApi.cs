@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Text;
 
-using DataIO.Viper.Fpga;
 using DataIO.Viper.DriverInterface.Driver;
 
 #endregion

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using AlgoApi;
-using AlgoBase;
 using DorvaTix;
 using DorvaTix.StdOperations;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
 using Enum = System.Enum;
@@ -45,8 +44,8 @@ namespace AlgoAltEpcs
             EpcsStatusRegisterMask = 0x1C;
 
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
-            ClockSpeed = ClockFrequency._8Mhz;
-            IoVoltage = VoltageLevel._3_3v;
+            ClockSpeed = ClockFrequency.Mhz8;
+            IoVoltage = VoltageLevel.Volts_33;
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
 
@@ -168,44 +167,44 @@ namespace AlgoAltEpcs
             int job = Convert.ToInt32(JobProcessEnum);
 
 
-            if (type == ExecutionFlowType.JobExecution)
+            if (type == ExecutionFlowType.Program)
             {
-                Parameters.JobOperation = job == (int)JobProcess.Program ? JobOperation.Program : JobOperation.ReadOnly;
-                operations.Enqueue(new DriverOperation(DriverOperationType.Serial, PreRegionOperations[0], null));
+                Parameters.JobOperation = job == (int)JobProgVerifyProcess.ProgrammingVerify ? JobOperation.Program : JobOperation.Verify;
+                operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.Serial, PreRegionOperations[1], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1], null));
                 }
 
                 int bceProcess = Convert.ToInt32(JobBceProcessEnum);
 
-                if (bceProcess == (int)JobBceProcess.BlankCheckEraseProgramVerify)
+                if (bceProcess == (int)JobBceProcess.SmartErase)
                 { // BCE pre regional operations
-                    operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, enabledRegions));
                 }
 
-                if ((bceProcess == (int)JobBceProcess.BlankCheckEraseProgramVerify) ||
-                    (bceProcess == (int)JobBceProcess.EraseProgramVerify) ||
+                if ((bceProcess == (int)JobBceProcess.SmartErase) ||
+                    (bceProcess == (int)JobBceProcess.BlankCheckErase) ||
                     (bceProcess ==(int)JobBceProcess.Erase))
                 { // Erase operation
                     operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                 }
 
-                if ((bceProcess == (int)JobBceProcess.BlankCheckEraseProgramVerify) ||
-                        (bceProcess == (int)JobBceProcess.EraseProgramVerify) ||
-                        (bceProcess == (int)JobBceProcess.Program))
+                if ((bceProcess == (int)JobBceProcess.SmartErase) ||
+                        (bceProcess == (int)JobBceProcess.BlankCheckErase) ||
+                        (bceProcess == (int)JobBceProcess.None))
                 { // Program operation
                     operations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                 }
 
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))
                 {
-                    if (job == (int) JobProcess.Program)
+                    if (job == (int) JobProgVerifyProcess.ProgrammingVerify)
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Digest, null, enabledRegions));
                         operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                     }
-                    else if (job == (int)JobProcess.Verify)
+                    else if (job == (int)JobProgVerifyProcess.VerifyOnly)
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                     }
@@ -215,10 +214,10 @@ namespace AlgoAltEpcs
 
 
             }
-            else if (type == ExecutionFlowType.DebugAndDevelopment)
+            else if (type == ExecutionFlowType.Read)
             {
                 Parameters.JobOperation = 0x00;
-                operations.Enqueue(new DriverOperation(DriverOperationType.Serial, PreRegionOperations[0], null));
+                operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
                 //Read Test 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
@@ -235,8 +234,8 @@ namespace AlgoAltEpcs
   
             foreach (var op in PostRegionOperations)
             {
-                if (op.Enabled || type == ExecutionFlowType.DebugAndDevelopment)
-                    operations.Enqueue(new DriverOperation(DriverOperationType.Serial, op, null));
+                if (op.Enabled || type == ExecutionFlowType.Read)
+                    operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, op, null));
             }
 
             return operations;

@@ -1,7 +1,7 @@
 using AlgoApi;
 using DorvaTix;
 using DorvaTix.StdOperations;
-using AlbeRo.Logger;
+using DataIO.Logger;
 
 namespace AlgoAltEpcs
 {

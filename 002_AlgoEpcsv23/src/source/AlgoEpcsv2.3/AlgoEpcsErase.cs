@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -122,7 +122,7 @@ namespace AlgoAltEpcs
 
         #region Logger
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         #endregion
     }

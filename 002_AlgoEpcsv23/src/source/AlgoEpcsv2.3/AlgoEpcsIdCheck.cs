@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoApi;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -101,7 +101,7 @@ namespace AlgoAltEpcs
 
             #region Logger
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             #endregion
         }

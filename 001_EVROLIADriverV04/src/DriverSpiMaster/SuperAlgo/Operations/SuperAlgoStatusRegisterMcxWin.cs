@@ -74,7 +74,7 @@ namespace DorvaTix.SuperAlgo
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Prog:
+                case JobOperation.Program:
 
                     if (_parms.SelectedDevice == SelectedDevice.Macronix)
                     {

@@ -51,7 +51,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             AlgoTypeVersion = 1;
             Version = 1;
             AlgoFlavor = 0;
-            IoVoltage = VoltageLevel.Option_3_3v;
+            IoVoltage = VoltageLevel.Volts_33;
             Manufacturer = ManufacturerList.Custom;
             Keywords = "Serial NOR Flash";
             //Placeholder device Id - Requires unique code to setup Label/Test for AlgoType and Version.
@@ -66,7 +66,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
 
             NumUserPages = 8192;
 
-            ClockSpeed = ClockFrequency.Option_12Mhz;
+            ClockSpeed = ClockFrequency.Mhz12;
 
             // Define the device manufacture ID/Device ID/JEDEC, used to verify device 
             ChipId = new byte[] { 0xC2, 0x23, 0x15, 0x9D, 0x60, 0x15 };
@@ -169,8 +169,8 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                 unique = FpgaApi.CreateStringFromBuffer("", StdParameters.UniqueId);
           
             var x = new Status<string>(unique);
-            var y = new Status3();
-            var payload = new DriverSubDevice<int, Status<string>, Status3>(1, x, y);
+            var y = new AlgoInfo();
+            var payload = new DriverSubDevice<int, Status<string>, AlgoInfo>(1, x, y);
             return JsonConvert.SerializeObject(payload);
         }
 
@@ -181,23 +181,23 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             int jobOperation = Convert.ToInt32(JobProcessEnum);
             if (type == ExecutionFlowType.Program)
             {
-                StdParameters.JobOperation = (jobOperation == 0) ? JobOperation.Prog : JobOperation.Verify;
+                StdParameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.Verify;
 
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionExecution, (IOperation)PreRegionOperations[0], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionExecution, (IOperation)PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[1], null));
 
                 if (jobOperation == 0)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionExecution, (IOperation)PreRegionOperations[2], null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[2], null));
 
                 int jobBce = Convert.ToInt32(JobBceProcessEnum);
-                if (jobBce == (int)BcEnumProcess.Fast)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EraseCheckBulk, null, new int[1]));
+                if (jobBce == (int)JobBceProcess.SmartErase)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, new int[1]));
 
-                if (jobBce == (int)BcEnumProcess.Fast || jobBce == (int)BcEnumProcess.EraseBc || jobBce == (int)BcEnumProcess.Erase)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EraseRegion, (IOperation)EraseOperation, null));
+                if (jobBce == (int)JobBceProcess.SmartErase || jobBce == (int)JobBceProcess.BlankCheckErase || jobBce == (int)JobBceProcess.Erase)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, (IOperation)EraseOperation, null));
 
-                if (jobBce == (int)BcEnumProcess.Fast || jobBce == (int)BcEnumProcess.EraseBc || jobBce == (int)BcEnumProcess.BlanKBc)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBulk, null, new int[1]));
+                if (jobBce == (int)JobBceProcess.SmartErase || jobBce == (int)JobBceProcess.BlankCheckErase || jobBce == (int)JobBceProcess.BlankCheck)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.AfterCheckErase, null, new int[1]));
 
                 if ((enabledRegions != null) && (enabledRegions.Contains(0)))
                 {
@@ -205,13 +205,13 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                     {
                         // ProgramRead
                         case 0:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.ProgramRegion, null, new int[1]));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegion, null, new int[1]));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[1]));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[1]));
                             break;
 
                         // VerifyRead
                         case 1:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegion, null, new int[1]));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[1]));
                             break;
                     }
                 }
@@ -220,18 +220,18 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             {
                 StdParameters.JobOperation = JobOperation.Read;
 
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionExecution, (IOperation)PreRegionOperations[0], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionExecution, (IOperation)PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[1], null));
 
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ReadRegion, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
 
                 else
                     throw new ViperException(ErrorCodes.DriverOperationError, "ConstructOperationQueue has been called without a region enabled.");
             }
 
             if (((IOperation)PostRegionOperations[0]).Enabled)
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegionExecution, (IOperation)PostRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PostRegionOperations[0], null));
 
             return queue;
         }

@@ -2,7 +2,6 @@ using ViperExceptions;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using System;
-using Utilities;
 using AlgoApi;
 using System.Security.Cryptography;
 using System.Collections.ObjectModel;

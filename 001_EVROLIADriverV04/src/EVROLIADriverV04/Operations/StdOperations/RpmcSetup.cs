@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using DataIO.Viper.DriverInterface.Driver;
-using Utilities;
 using AlgoApi;
 using System.Security.Cryptography;
 using System.Collections.ObjectModel;

@@ -69,19 +69,19 @@ namespace DorvaTix.StdOperations
             _parms = parameters;
             switch (_parms.IoVoltage)
             {
-                case VoltageLevel.VIO_180:
+                case VoltageLevel.Volts_18:
                     {
                         VccVoltage = 1.7F;
                         VioVoltage = 1.7F;
                         break;
                     }
-                case VoltageLevel.VIO_250:
+                case VoltageLevel.Volts_25:
                     {
                         VccVoltage = 2.3F;
                         VioVoltage = 2.3F;
                         break;
                     }
-                case VoltageLevel.VIO_330:
+                case VoltageLevel.Volts_33:
                     {
                         VccVoltage = 3F;
                         VioVoltage = 3F;

@@ -69,19 +69,19 @@ namespace DorvaTix.StdOperations
             _parms = parameters;
             switch (_parms.IoVoltage)
             {
-                case VoltageLevel.VIO_180:
+                case VoltageLevel.Volts_18:
                     {
                         VccVoltage = 1.8F;
                         VioVoltage = 1.8F;
                         break;
                     }
-                case VoltageLevel.VIO_250:
+                case VoltageLevel.Volts_25:
                     {
                         VccVoltage = 2.5F;
                         VioVoltage = 2.5F;
                         break;
                     }
-                case VoltageLevel.VIO_330:
+                case VoltageLevel.Volts_33:
                     {
                         VccVoltage = 3.3F;
                         VioVoltage = 3.3F;

@@ -84,10 +84,10 @@ namespace DorvaTix
             AdapterListString = "120104";
             NumUserPages = 1024 * 16;
             PageSize = 256;
-            DataWidth = DataBusWidth.One;
-            DataMode = DataXferMode.Standard;
+            DataWidth = DataBusWidth.Bit1;
+            DataMode = DataXferMode.Sdr;
             ChipId = new byte[1];
-            IoVoltage = VoltageLevel.Voltage3P30;
+            IoVoltage = VoltageLevel.Volts_33;
             SetOcLimit = false;
             VccLimit = 0;
             VioLimit = 0;
@@ -97,7 +97,7 @@ namespace DorvaTix
             
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.Clock8Mhz;
+            ClockSpeed = ClockFrequency.Mhz8;
             Support4ByteAddressing = false;
 
             // define pins that can be filtered by Prototyping
@@ -109,6 +109,7 @@ namespace DorvaTix
 
             AlgoVersioning = new AlgoVersioning("spi_V02");
             AlgoPerformance = new AlgoPerformance();
+            HsmCall = new AlgoHsmCall(this);
         }
 
         public StdSpiAlgorithmSettings BaseParameters { get; set; }
@@ -648,10 +649,10 @@ namespace DorvaTix
             this.PageSize = 0;
             this.NumUserPages = 0;
 
-            this.ClockSpeed = ClockFrequency.Clock0Hz;
+            this.ClockSpeed = ClockFrequency.Off;
             this.DataWidth = 0;
-            this.DataMode = DataXferMode.Standard;
-            this.IoVoltage = VoltageLevel.Voltage0P0;
+            this.DataMode = DataXferMode.Sdr;
+            this.IoVoltage = 0;
             this.Support4ByteAddressing = false;
             this.HasResetPin = false;
 
@@ -674,5 +675,14 @@ namespace DorvaTix
             this.VccLimit = 0;
             this.VioLimit = 0;
         }
+    }
+
+    public enum JobOperation
+    {
+        None = 0,
+        Program,
+        Verify,
+        Read,
+        Erase
     }
 }

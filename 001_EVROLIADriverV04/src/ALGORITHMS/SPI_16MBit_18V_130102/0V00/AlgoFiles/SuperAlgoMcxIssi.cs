@@ -5,11 +5,9 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.LumenX.Utilities;
-using DataIO.LumenX.Utilities.ProcessEditing;
 using System.Xml.Serialization;
 using ViperExceptions;
 using DataIO.Logger;
-using DataIO.Viper.DriverBase;
 using Newtonsoft.Json;
 
 namespace DorvaTix.SuperAlgo
@@ -28,7 +26,7 @@ namespace DorvaTix.SuperAlgo
             AlgoTypeVersion = 0x01;
             Version = 0x00;
             AlgoFlavor = 0x00;
-            IoVoltage = VoltageLevel.VIO18;
+            IoVoltage = VoltageLevel.Volts_18;
             Manufacturer = AlgoFoundation.ManufacturerList.Custom;
             Keywords = "Serial NOR Flash";
             DeviceId = 0x8D18;
@@ -38,7 +36,7 @@ namespace DorvaTix.SuperAlgo
             DevicePackage = "SO8";
             AdapterListString = "130102";
             NumUserPages = 0x2000;
-            ClockSpeed = ClockFrequency.F8MHZ;
+            ClockSpeed = ClockFrequency.Mhz8;
             ChipId = new byte[] {0xC2, 0x25, 0x35, 0x9D, 0x70, 0x15};
             FootNotes = "Supported Devices:\r\nMacronix - MX25U1635FM1\r\nISSI  - IS25WP016D\r\n";
 
@@ -115,7 +113,7 @@ namespace DorvaTix.SuperAlgo
             var deviceInfo = new DeviceInfo();
             var algoInfo = new AlgoInfo();
 
-            var structure = new Info<int, DeviceInfo, AlgoInfo>(1, deviceInfo, algoInfo);
+            var structure = new DriverSubDevice<int, DeviceInfo, AlgoInfo>(1, deviceInfo, algoInfo);
 
             return JsonConvert.SerializeObject(structure);
         }
@@ -126,16 +124,16 @@ namespace DorvaTix.SuperAlgo
             int opEnum = Convert.ToInt32(JobProcessEnum);
 
             //Programming/Security Flow
-            if (type == ExecutionFlowType.ExecutionFlow)
+            if (type == ExecutionFlowType.Program)
             {
-                StdParameters.JobOperation = ((opEnum == (int)ProcessEnum.JobProgram) ? JobOperation.Programming : JobOperation.Erase);
+                StdParameters.JobOperation = ((opEnum == (int)JobProgVerifyProcess.ProgrammingVerify) ? JobOperation.Program : JobOperation.Erase);
 
                 //Generic Logic that applies to both security and non-security related
                 if (PreRegionOperations[0].Enabled)
                     driverOperations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
 
                 //Status register clear is executed in program job only.
-                if (opEnum == (int)ProcessEnum.JobProgram)
+                if (opEnum == (int)JobProgVerifyProcess.ProgrammingVerify)
                     driverOperations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1]));
 
                 /* This function is used to jump to the BCE Erase or BCE Program, this is useful for things
@@ -143,24 +141,24 @@ namespace DorvaTix.SuperAlgo
                  */
                 int bceProcessEnum = Convert.ToInt32(this.JobBceProcessEnum);
 
-                if (bceProcessEnum == (int)BceProcessEnum.CheckOrExecuteBeforeCheckAndErase)
+                if (bceProcessEnum == (int)JobBceProcess.SmartErase)
                     driverOperations.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, new[] { 0 }));
 
-                if (bceProcessEnum == (int)BceProcessEnum.CheckOrExecuteBeforeCheckAndErase || bceProcessEnum == (int)BceProcessEnum.CheckOrExecuteBeforeCheck || bceProcessEnum == (int)BceProcessEnum.ExecuteBeforeCheck)
+                if (bceProcessEnum == (int)JobBceProcess.SmartErase || bceProcessEnum == (int)JobBceProcess.BlankCheckErase || bceProcessEnum == (int)JobBceProcess.Erase)
                     driverOperations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation)); //Full Chip Erase
-                if (bceProcessEnum == (int)BceProcessEnum.CheckOrExecuteBeforeCheckAndErase || bceProcessEnum == (int)BceProcessEnum.CheckOrExecuteBeforeCheck || bceProcessEnum == (int)BceProcessEnum.CheckOrExecuteAfterCheck)
+                if (bceProcessEnum == (int)JobBceProcess.SmartErase || bceProcessEnum == (int)JobBceProcess.BlankCheckErase || bceProcessEnum == (int)JobBceProcess.BlankCheck)
                     driverOperations.Enqueue(new DriverOperation(DriverOperationType.AfterCheckErase, null, new[] { 0 }));
 
                 if (enabledRegions != null && enabledRegions.Contains(0))
                 {
                     switch (opEnum)
                     {
-                        case (int)ProcessEnum.JobProgram:
+                        case (int)JobProgVerifyProcess.ProgrammingVerify:
                             driverOperations.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { 0 }));
                             driverOperations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
                             break;
 
-                        case (int)ProcessEnum.JobErase:
+                        case (int)JobProgVerifyProcess.VerifyOnly:
                             driverOperations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
                             break;
 
@@ -169,13 +167,13 @@ namespace DorvaTix.SuperAlgo
                     }
                 }
             }
-            else if (type == ExecutionFlowType.DiagnosticFlow)
+            else if (type == ExecutionFlowType.Read)
             {
                 StdParameters.JobOperation = JobOperation.None;
                 driverOperations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
-                    driverOperations.Enqueue(new DriverOperation(DriverOperationType.Diagnostic, null, enabledRegions));
+                    driverOperations.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 else
                     throw new ViperException(AlgoFoundation.ErrorCodes.UnknownError, "ConstructOperationQueue has been called without a region enabled.");
             }

@@ -39,7 +39,7 @@ public class ChipErase : IRun, IOperation
     {
         switch (_parms.JobOperation)
         {
-            case JobOperation.Prog_Verify:
+            case JobOperation.Program:
                 SQspiCommandParameters chipEraseCommandParameters = new SQspiCommandParameters
                     ("Chip Erase", 0xC7, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFC, 0, 0xFFFFFFFF);
                 _api.EraseDevice(chipEraseCommandParameters, 1, 0x100, 0x00000000);
@@ -47,7 +47,7 @@ public class ChipErase : IRun, IOperation
                 if(chipEraseResponse.Fail)
                     throw new ViperException(ErrorCodes.FlashEraseError, string.Format(" {0} at address {1} ", chipEraseResponse.ResponseString, $"0x{0:X4}"));
                 break;
-            case JobOperation.Run:
+            case JobOperation.None:
                 return;
         }
     }

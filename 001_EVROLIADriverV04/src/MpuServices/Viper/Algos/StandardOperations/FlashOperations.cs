@@ -141,7 +141,7 @@ public class FlashVerifyOperation : IConsumeData, ISliceOperation
     public void BeginWrite(IMultiSlice slice)
     {
         spiApiResponse verifyResponse;
-        if (_parms.JobOperation == JobOperation.Prog_Verify)
+        if (_parms.JobOperation == JobOperation.Program)
         {
             verifyResponse = _api.BeginVerifyData(_progVerifyCommand, slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
         }

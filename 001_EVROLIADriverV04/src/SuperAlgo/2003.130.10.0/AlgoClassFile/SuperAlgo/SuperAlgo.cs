@@ -5,9 +5,9 @@ using System.Linq;
 using AlgoApi;
 using DorvaTix.StdOperations;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 using Newtonsoft.Json;
@@ -41,7 +41,7 @@ namespace DorvaTix.SuperAlgo
 
         AlgoApi.apiResponseDetails idFromDevice = FpgaApi.ReadSpecialData(0x9F, 3, 10);
 
-        if (idFromDevice.Status != spiApiResponseStatus.success)
+        if (idFromDevice.Status != spiApiResponseStatus.Success)
         {
             smErrorFlag = true;
         }
@@ -68,7 +68,7 @@ namespace DorvaTix.SuperAlgo
         AlgoTypeVersion = 1;
         Version = 2;
         AlgoFlavor = 0;
-        IoVoltage = VoltageLevel.v3_30;
+        IoVoltage = VoltageLevel.Volts_33;
         Manufacturer = ManufacturerList.Custom;
         Keywords = "Serial NOR Flash";
 
@@ -80,7 +80,7 @@ namespace DorvaTix.SuperAlgo
         DevicePackage = "SO8";
         AdapterListString = "130102";
         NumUserPages = 8192; // 16Mb
-        ClockSpeed = ClockFrequency.v24MHz;
+        ClockSpeed = ClockFrequency.Mhz25;
         ChipId = new byte[6] { 0xC2, 0x23, 0x15, 0xEF, 0x70, 0x15 }; //Includes MX25V1645FM1 and W25Q16JVSN-M
         FootNotes += "Supported Devices:\r\n" +
                      "Macronix - MX25V1645FM1\r\n" +
@@ -146,7 +146,7 @@ Status Register 3: S23 - S16
         AdapterIds = CreateAdapterListFromAdapterString(AdapterListString);
         PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
         FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
-        var command = new SQspiCommandParameters("Read", 0x03, 1, 1, 1, 3);
+        var command = new SQspiCommandParameters("Read", 0x03, 1, 1, 1, 3, 0, 0);
         var Prgcmd = new SQspiCommandParameters("Page Programming", 0x02, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0, 0xFF);
 
         StdParameters = new SuperAlgoParameter(this)
@@ -208,18 +208,18 @@ Status Register 3: S23 - S16
 
         if (type == ExecutionFlowType.Program)
         {
-            StdParameters.JobOperation = (operationEnum == 0) ? JobOperation.Programming : JobOperation.VerifyOnly;
+            StdParameters.JobOperation = (operationEnum == 0) ? JobOperation.Program : JobOperation.Verify;
 
             if (PreRegionOperations[0].Enabled)
             {
                 Console.WriteLine($" ********** Programming/Verify: Add Operation to the Queue: {PreRegionOperations[0].Name} ");
-                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.CommonOperation, PreRegionOperations[0]));
+                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
             }
 
             if (operationEnum == 0)
             {
                 Console.WriteLine($" ********** Programming/Verify: Add Operation to the Queue: {PreRegionOperations[1].Name} ");
-                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.CommonOperation, PreRegionOperations[1]));
+                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1]));
             }
 
             // Add Erase and Blank Check Operations
@@ -230,21 +230,21 @@ Status Register 3: S23 - S16
             if (enumObj == 4)
             {       
                 Console.WriteLine($"     ****** Add SMART ERASE - BLANK CHECK - Operation to the Queue: " +
-                    $"{((MemoryRegionV3)Flash).BlankCheckOperation[0].Name}");
-                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOperation, null, new int[] { 0 }));
+                    $"{((MemoryRegionV3)FlashCrc32).BlankCheckOperation[0].Name}");
+                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, new int[] { 0 }));
             }
 
             if ((enumObj == 4) || (enumObj == 3) || (enumObj == 1))
             {
                 Console.WriteLine($"     ****** Add ERASE Operation to the Queue: {EraseOperation.Name} ");
-                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.EraseSubRange, EraseOperation));
+                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
             }
 
             if ((enumObj == 4) || (enumObj == 3) || (enumObj == 2))
             {
                 Console.WriteLine($"     ****** Add BLANK CHECK Operation to the Queue: " +
-                    $"{((MemoryRegionV3)Flash).BlankCheckOperation[0].Name} ");
-                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));
+                    $"{((MemoryRegionV3)FlashCrc32).BlankCheckOperation[0].Name} ");
+                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.AfterCheckErase, null, new int[] { 0 }));
             }
 
             // Add Programming and Verify Operations
@@ -253,14 +253,14 @@ Status Register 3: S23 - S16
                 if (operationEnum == 0)
                 {
                     Console.WriteLine(" -->> Add Programming & Verify to the Queue");
-                    driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.ProgramSubRange, null, new int[] { 0 }));
-                    driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.VerifySubRange, null, new int[] { 0 }));
+                    driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[] { 0 }));
+                    driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                 }
 
                 if (operationEnum == 1)
                 {
                     Console.WriteLine(" -->> Add Verify only to the Queue");
-                    driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.VerifySubRange, null, new int[] { 0 }));
+                    driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                 }
             }
 
@@ -268,13 +268,13 @@ Status Register 3: S23 - S16
 
         if (type == ExecutionFlowType.Read)
         {
-            StdParameters.JobOperation = JobOperation.Reading;
+            StdParameters.JobOperation = JobOperation.Read;
             Console.WriteLine($"  READ Operation: Add Operation to the Queue: {PreRegionOperations[0].Name} ");
-            driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.CommonOperation, PreRegionOperations[0]));
+            driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
 
             if ((enabledRegions != null) && (enabledRegions.Length > 0))
             {
-                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.ReadSubRange, null, enabledRegions));
+                driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
             }
             else //Throw an error
             {
@@ -286,7 +286,7 @@ Status Register 3: S23 - S16
         if (PostRegionOperations[0].Enabled)
         {
             Console.WriteLine($" ********** Add Operation to the Queue: {PostRegionOperations[0].Name} ");
-            driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.CommonOperation, PostRegionOperations[0]));
+            driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PostRegionOperations[0]));
         }
         return driverOperationObjs;
     }

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -31,7 +31,7 @@ namespace DorvaTix.SuperAlgo
         }
 
         // LOGGER
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         // ENTRY POINT
         public void Run()

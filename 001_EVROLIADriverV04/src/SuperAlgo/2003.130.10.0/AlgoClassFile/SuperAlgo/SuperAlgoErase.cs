@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -22,7 +22,7 @@ namespace DorvaTix.SuperAlgo
         public Boolean RunSerial { get { return false; } }
 
         // LOGGER
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public SuperAlgoErase(AlgoFpgaApiv04 api, SuperAlgoParameter parms)
         {

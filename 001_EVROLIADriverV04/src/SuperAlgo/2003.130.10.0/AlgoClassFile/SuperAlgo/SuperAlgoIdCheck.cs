@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoApi;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -25,7 +25,7 @@ namespace DorvaTix.SuperAlgo
         public Boolean RunSerial { get { return true; } }
 
         // LOGGER
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public SuperAlgoIdCheck(IAlgoApi api, SuperAlgoParameter parameters)
         {
@@ -54,7 +54,7 @@ namespace DorvaTix.SuperAlgo
             Logger.Info(_api.CreateStringFromBuffer("ID String: ", idFromDevice.ResponseData));
 
 
-            if (idFromDevice.Status != spiApiResponseStatus.success)
+            if (idFromDevice.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.OperationFailed, String.Format("Device ID Error !!! "));
             }
@@ -104,7 +104,7 @@ namespace DorvaTix.SuperAlgo
             apiResponseDetails idFromDevice = _api.ReadSpecialMemory(uniqueIdCmd, numIdBytes, 4, 8, 1);
             Logger.Info(_api.CreateStringFromBuffer("ISSI Unique ID from device: ", idFromDevice.ResponseData));
 
-            if (idFromDevice.Status != spiApiResponseStatus.success)
+            if (idFromDevice.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.OperationFailed, String.Format("Read Unique ID Error !!! "));
             }
@@ -125,7 +125,7 @@ namespace DorvaTix.SuperAlgo
             apiResponseDetails idFromDevice = _api.ReadSpecialMemory(uniqueIdCmd, numIdBytes, 4, 8, 1);
             Logger.Info(_api.CreateStringFromBuffer("MCX Unique ID from device: ", idFromDevice.ResponseData));
 
-            if (idFromDevice.Status != spiApiResponseStatus.success)
+            if (idFromDevice.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.OperationFailed, String.Format("Read Unique ID Error !!! "));
             }

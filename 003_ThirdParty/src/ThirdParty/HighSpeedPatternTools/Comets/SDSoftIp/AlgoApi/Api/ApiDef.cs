@@ -53,7 +53,7 @@ namespace AlgoApi
         apiResponseDetails ReadSpecialData(
            byte command,
            uint Length,
-           uint timeout,
+           uint timeout = 10,
            int delay = 0
            );
         apiResponseDetails ReadSpecialData(

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Text;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface;
-using DataIO.Viper.Fpga;
 using DataIO.LumenX.Utilities;
 using AlgoFoundation;
 using ViperExceptions;
