@@ -42,6 +42,9 @@ public class JobRunner
 
     public TextWriter Out { get; set; } = Console.Out;
 
+    /// <summary>The HSM the host subscribes to each algorithm's SentrixProcessData.</summary>
+    public SimulatedHsm Hsm { get; } = new SimulatedHsm();
+
     public bool Program(byte[] image) => Run(ExecutionFlowType.Program, "ProgrammingVerify", Bce, image);
 
     public bool Verify(byte[] image) => Run(ExecutionFlowType.Program, "VerifyOnly", Bce, image);
@@ -84,12 +87,14 @@ public class JobRunner
         return true;
     }
 
-    private IDriverV3 Create()
+    /// <summary>Creates the algorithm as the host does: InitDut with the socket, the HSM subscribed, Init.</summary>
+    public IDriverV3 Create()
     {
         Type type = DriverAssemblies.SelectMany(name => Assembly.Load(name).GetTypes()).FirstOrDefault(t => t.Name == _algorithm)
             ?? throw new ArgumentException($"No algorithm class '{_algorithm}' in {string.Join(", ", DriverAssemblies)}");
         Driver = (IDriverV3)Activator.CreateInstance(type);
         ((IDutFpga)Driver).InitDut(Socket, Socket, Socket, Socket);
+        Driver.SentrixProcessData += Hsm.Process;
         Driver.Init();
         Configure?.Invoke(Driver);
         return Driver;

@@ -74,6 +74,8 @@ public class SimulatedFlash
         [Maker.Altera] = new() { [0x01] = new byte[] { 0x05 } },
     };
 
+    private byte _rpmcStatus;
+
     public SimulatedFlash(FlashPart part)
     {
         Part = part;
@@ -92,6 +94,9 @@ public class SimulatedFlash
     public Dictionary<byte, byte[]> Registers { get; } = new();
 
     public bool Powered { get; set; }
+
+    /// <summary>The RPMC root keys of the four counters; null while not written.</summary>
+    public byte[][] RootKeys { get; } = new byte[4][];
 
     /// <summary>The bytes the chip shifts out after it has received <paramref name="sent"/>.</summary>
     public byte[] Answer(byte[] sent, int count)
@@ -123,6 +128,11 @@ public class SimulatedFlash
         else if (opcode is 0x4B or 0x5A)
         {
             source = UniqueId;
+        }
+        else if (opcode == 0x96)
+        {
+            source = new[] { _rpmcStatus };
+            Array.Clear(answer);
         }
         else if (Registers.TryGetValue(opcode, out byte[] register))
         {
@@ -168,6 +178,9 @@ public class SimulatedFlash
             case 0x60:
                 Erase(0, Size);
                 break;
+            case 0x9B:
+                _rpmcStatus = Rpmc(sent);
+                break;
             case 0x2F when Part.Maker == Maker.Macronix:
                 Registers[0x2B][0] |= 0x02;
                 break;
@@ -199,5 +212,46 @@ public class SimulatedFlash
     private static int Address(byte[] sent)
     {
         return sent.Length < 4 ? 0 : ((sent[1] << 16) | (sent[2] << 8) | sent[3]) % Size;
+    }
+
+    // RPMC command: type, counter address, reserved, then the payload. Answers the status.
+    private byte Rpmc(byte[] sent)
+    {
+        const byte done = 0x80, keyState = 0x02, mismatch = 0x04;
+        if (sent.Length < 4 || sent[2] >= RootKeys.Length)
+        {
+            return mismatch;
+        }
+
+        byte type = sent[1], counter = sent[2];
+        byte[] header = sent.Take(4).ToArray();
+        byte[] payload = sent.Skip(4).ToArray();
+        if (type == 0 && payload.Length >= 60)
+        {
+            if (RootKeys[counter] != null)
+            {
+                return keyState;
+            }
+            byte[] key = payload.Take(32).ToArray();
+            if (!HMACSHA256.HashData(key, header).Skip(4).SequenceEqual(payload.Skip(32).Take(28)))
+            {
+                return mismatch;
+            }
+            RootKeys[counter] = key;
+            return done;
+        }
+
+        if (type == 1 && payload.Length >= 36)
+        {
+            if (RootKeys[counter] == null)
+            {
+                return keyState;
+            }
+            byte[] keyData = payload.Take(4).ToArray();
+            byte[] hmacKey = HMACSHA256.HashData(RootKeys[counter], keyData);
+            return HMACSHA256.HashData(hmacKey, header.Concat(keyData).ToArray()).SequenceEqual(payload.Skip(4).Take(32)) ? done : mismatch;
+        }
+
+        return mismatch;
     }
 }
