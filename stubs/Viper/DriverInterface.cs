@@ -203,11 +203,9 @@ public class DeviceManufacturer
 {
     public DeviceManufacturer(string name, string identifier, int jedecId)
     {
-        Name = name;
         ManufacturerIdentifier = identifier;
     }
 
-    public string Name { get; }
     public string ManufacturerIdentifier { get; }
 }
 
