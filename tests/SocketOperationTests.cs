@@ -27,10 +27,11 @@ public class SocketOperationTests
     {
         var socket = new SimulatedSocket("W25Q16JV");
         var api = new AlgoFpgaApiv04(socket, socket, socket, socket);
-        var settings = new StdSpiAlgorithmSettings { IoVoltage = VoltageLevel.Volts_18 };
+        var settings = new StdSpiAlgorithmSettings { IoVoltage = VoltageLevel.Volts_18, SetOcLimit = true, VccLimit = 100, VioLimit = 50 };
 
         new PowerUpOperation(api, settings).Run();
         Assert.Equal((1.8F, 1.8F), (socket.Vcc, socket.Vio));
+        Assert.Equal((100, 50), socket.OcLimitsMa);
         Assert.Equal(new byte[] { 0xEF, 0x70, 0x15 }, api.ReadSpecialData(0x9F, 3, 10).ResponseData);
 
         new PowerDownOperation(api, settings).Run();

@@ -38,6 +38,7 @@ public class SimulatedSocket : IHardware, IDutData, IHardwareControl, IDut
     public float Vcc { get; private set; }
     public float Vio { get; private set; }
     public DutState? Display { get; private set; }
+    public (int Vcc, int Vio) OcLimitsMa { get; private set; }
     public List<IPinResource> PinResources { get; }
 
     public IRegister GetRegister(int index)
@@ -68,6 +69,7 @@ public class SimulatedSocket : IHardware, IDutData, IHardwareControl, IDut
 
     public void SetOCLimits(int mAVccLimit, int mAVioLimit)
     {
+        OcLimitsMa = (mAVccLimit, mAVioLimit);
     }
 
     /// <summary>The pins that fail: all of them while no chip is in the socket.</summary>
