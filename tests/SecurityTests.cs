@@ -4,6 +4,7 @@ using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using DorvaTix;
 using DorvaTix.StdOperations;
 using DorvaTix.SuperAlgo;
@@ -69,6 +70,15 @@ public class SecurityTests
         rpmc.Run();
         rpmc.PrivateRpmcKey1.Handle = algo.HsmCall.CreateObject("AES_KEY_TEMPLATE", RandomNumberGenerator.GetBytes(32));
         Assert.Contains("Signature Mismatch", Assert.Throws<ViperException>(rpmc.Run).Message);
+
+        runner.Socket.Flash.RpmcBusy = true;
+        foreach (var (job, timeout) in new[] { ((BaseAlgo.JobProgVerifyProcess)4, "Write Root Key Register timeout"), (BaseAlgo.JobProgVerifyProcess.ProgrammingVerify, "Update HMAC Register timeout") })
+        {
+            algo.JobProcessEnum = job;
+            var run = Task.Run(() => Assert.Throws<ViperException>(rpmc.Run));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "a busy chip never timed out");
+            Assert.Contains(timeout, run.Result.Message);
+        }
     }
 
     [Fact]

@@ -95,6 +95,9 @@ public class SimulatedFlash
 
     public bool Powered { get; set; }
 
+    /// <summary>While set, the RPMC status (0x96) answers busy with the completion bit clear.</summary>
+    public bool RpmcBusy { get; set; }
+
     /// <summary>The RPMC root keys of the four counters; null while not written.</summary>
     public byte[][] RootKeys { get; } = new byte[4][];
 
@@ -131,7 +134,7 @@ public class SimulatedFlash
         }
         else if (opcode == 0x96)
         {
-            source = new[] { _rpmcStatus };
+            source = new[] { RpmcBusy ? (byte)0x01 : _rpmcStatus };
             Array.Clear(answer);
         }
         else if (Registers.TryGetValue(opcode, out byte[] register))

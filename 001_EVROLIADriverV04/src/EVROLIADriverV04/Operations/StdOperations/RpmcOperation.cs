@@ -336,9 +336,9 @@ namespace DorvaTix.StdOperations
                     {
                         throw new ViperException(ErrorCodes.I2cReadFailure, $"Error Writing RPMC Root Key Register {currentRegister} - Signature mismatch / Counter Address out of range / CmdType is out of range / Incorrect payload size is received");
                     }
-
-                    ++timeoutLimit;
                 }
+
+                ++timeoutLimit;
             }
 
             if (timeoutLimit >= timeoutMax)
@@ -383,9 +383,9 @@ namespace DorvaTix.StdOperations
                     {
                         throw new ViperException(ErrorCodes.InvalidParameterValue, $"Error Updating RPMC HMAC Register {currentRegister} - Signature Mismatch - Provided Root Key for Register is not what is stored in device");
                     }
-
-                    ++timeoutLimit;
                 }
+
+                ++timeoutLimit;
             }
 
             if (timeoutLimit >= timeoutMax)
