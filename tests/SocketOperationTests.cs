@@ -189,5 +189,10 @@ public class SocketOperationTests
 
             Assert.True(socket.Flash.Memory.All(b => b == 0xFF), algorithm);
         }
+
+        // A 64K-page part has 256 KB sectors: its 16 MB take 64 sector erases.
+        var epcs128 = new SimulatedSocket("EPCS16");
+        new AlgoEpcsErase(PoweredApi(epcs128), new AlgoEpcsAlgorithmSettings(null) { NumUserPages = 64 * 1024 }).Run();
+        Assert.Equal(64, epcs128.Flash.BlockErases);
     }
 }

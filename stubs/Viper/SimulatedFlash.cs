@@ -98,6 +98,9 @@ public class SimulatedFlash
     /// <summary>While set, the RPMC status (0x96) answers busy with the completion bit clear.</summary>
     public bool RpmcBusy { get; set; }
 
+    /// <summary>How many block erases (0xD8) the chip has received.</summary>
+    public int BlockErases { get; private set; }
+
     /// <summary>The RPMC root keys of the four counters; null while not written.</summary>
     public byte[][] RootKeys { get; } = new byte[4][];
 
@@ -175,6 +178,7 @@ public class SimulatedFlash
                 Erase(Address(sent) & ~0xFFF, 0x1000);
                 break;
             case 0xD8:
+                BlockErases++;
                 Erase(Address(sent) & ~0xFFFF, 0x10000);
                 break;
             case 0xC7:

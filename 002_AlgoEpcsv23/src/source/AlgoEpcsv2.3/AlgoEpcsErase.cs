@@ -85,7 +85,7 @@ namespace AlgoAltEpcs
                     0xFFFFFFFF
                 );
 
-                for (uint adr = 0; adr < (_parms.NumUserPages / 256); adr += 16)
+                for (uint adr = 0; adr < (_parms.NumUserPages * 256 / sectorSize); adr += 16)
                 {
                     uint eraseAddress = adr * sectorSize;
                     _api.EraseDevice(eraseDevice, 16, sectorSize, eraseAddress , sectorSize);
