@@ -6,6 +6,7 @@ using AlgoApi;
 using DorvaTix;
 using DorvaTix.StdOperations;
 using DorvaTix.SuperAlgo;
+using ViperExceptions;
 using ViperHost;
 using Xunit;
 
@@ -146,6 +147,10 @@ public class JobTests
         Assert.False(Runner("AlgoEpcs", "empty").EmptySocket());
         Assert.False(Runner("AlgoEpcs", "empty").Continuity());
         Assert.True(Runner("AlgoEpcs", "EPCS16").Continuity());
+
+        var socket = new SimulatedSocket("EPCS16");
+        socket.PinResources.RemoveAll(pin => pin.PinName == "EX9");
+        Assert.Contains("Pin 'EX9' not found", Assert.Throws<ViperException>(() => new JobRunner("AlgoEpcs", socket).Continuity()).Message);
     }
 
     [Fact]

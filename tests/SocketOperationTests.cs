@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using AlgoAltEpcs;
 using AlgoApi;
@@ -114,19 +115,31 @@ public class SocketOperationTests
     [Fact]
     public void EpcsIdCheckReadsTheSiliconId()
     {
-        foreach (var (part, passes) in new[] { ("EPCS16", true), ("W25Q16JV", false) })
+        foreach (var (part, fault, error) in new[] { ("EPCS16", 0u, null), ("W25Q16JV", 0u, "From Chip: FF"), ("EPCS16", 0x8u, "Device ID Error !!!") })
         {
             var socket = new SimulatedSocket(part);
             var algo = new AlgoEpcs();
             algo.InitDut(socket, socket, socket, socket);
             algo.Init();
             algo.PowerUp.Run();
+            socket.FaultStatus = fault;
 
-            if (passes)
+            if (error == null)
                 algo.PreRegionOperations[0].Run();
             else
-                Assert.Contains("From Chip: FF", Assert.Throws<ViperException>(algo.PreRegionOperations[0].Run).Message);
+                Assert.Contains(error, Assert.Throws<ViperException>(algo.PreRegionOperations[0].Run).Message);
         }
+    }
+
+    [Fact]
+    public void FifoReadReturnsEveryPage()
+    {
+        var socket = new SimulatedSocket("W25Q16JV");
+        var api = PoweredApi(socket);
+        new Random(3).NextBytes(socket.Flash.Memory.AsSpan(0, 2 * 256));
+
+        Assert.False(api.ReadDataFifo(new SQspiCommandParameters("Read", 0x03, 1, 1, 1, 3, 0, 0), 0, 2, 256, out byte[] data).Fail);
+        Assert.Equal(socket.Flash.Memory.Take(2 * 256), data);
     }
 
     [Fact]

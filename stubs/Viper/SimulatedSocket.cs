@@ -41,6 +41,9 @@ public class SimulatedSocket : IHardware, IDutData, IHardwareControl, IDut
     public (int Vcc, int Vio) OcLimitsMa { get; private set; }
     public List<IPinResource> PinResources { get; }
 
+    /// <summary>The status every transaction started ends in: 0, or an error bit of the state machine.</summary>
+    public uint FaultStatus { get; set; }
+
     public IRegister GetRegister(int index)
     {
         return new Register(this, index);
@@ -172,7 +175,7 @@ public class SimulatedSocket : IHardware, IDutData, IHardwareControl, IDut
     {
         int count = (int)(_registers[PageCountReg] * _registers[PageSizeReg]);
         byte[] header = Header(instruction, _registers[AddressReg]);
-        _registers[StatusReg] = 0;
+        _registers[StatusReg] = FaultStatus;
         if (Bit(ControlReg, 25))
         {
             Fifo(header, count);

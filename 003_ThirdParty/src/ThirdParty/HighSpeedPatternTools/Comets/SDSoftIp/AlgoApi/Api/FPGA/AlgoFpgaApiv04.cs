@@ -368,7 +368,7 @@ namespace AlgoApi
             Thread.Sleep(_threadSleepcnt);
             _cmd_reg.Write(command.Instruction);
 
-            EndVerifyData(8000);
+            r = EndVerifyData(8000);
 
             if (r.Fail)
             {
@@ -379,16 +379,16 @@ namespace AlgoApi
                 uint tempSnap = _readFifo.Read();
                 uint dataIndex = 0;
 
-                while (dataIndex < pageSize)
+                while (dataIndex < temp.Length)
                 {
                     tempSnap = _readFifo.Read();
-                    if (pageSize - dataIndex == 1) { tempSnap = tempSnap >> 24; }
-                    if (pageSize - dataIndex == 2) { tempSnap = tempSnap >> 16; }
-                    if (pageSize - dataIndex == 3) { tempSnap = tempSnap >> 8; }
+                    if (temp.Length - dataIndex == 1) { tempSnap = tempSnap >> 24; }
+                    if (temp.Length - dataIndex == 2) { tempSnap = tempSnap >> 16; }
+                    if (temp.Length - dataIndex == 3) { tempSnap = tempSnap >> 8; }
 
                     for (uint byteCount = 0; byteCount < 4; byteCount++)
                     {
-                        if (dataIndex < pageSize)
+                        if (dataIndex < temp.Length)
                         {
                             if (byteCount == 0) { temp[dataIndex++] = (byte)(tempSnap & (uint)0xFF); }
                             if (byteCount == 1) { temp[dataIndex++] = (byte)((tempSnap >> 8) & (uint)0xFF); }

@@ -91,6 +91,10 @@ namespace AlgoApi
                     {
                         resource.Add(Control.PinResources.Find(x => x.PinName == splitStr[0])); 
                     }
+                    else
+                    {
+                        throw new ViperException(ErrorCodes.ERROR_OUT_OF_BOUNDS, String.Format("Pin '{0}' not found", pinName));
+                    }
                 } 
             }
 
