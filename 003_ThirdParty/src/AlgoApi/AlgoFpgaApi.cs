@@ -171,9 +171,9 @@ namespace AlgoApi
             _status_cmd = dutHardware.GetRegister(9);
             _wren_cmd_reg = dutHardware.GetRegister(10);
             _wren2_cmd_reg = dutHardware.GetRegister(11);
-            _verifyExpectedReg = dutHardware.GetRegister(_smAddressInStatusCheckBit);
-            _verifyActualReg = dutHardware.GetRegister(_smAddressInvertedClockOnEx8);
-            _verify_address = dutHardware.GetRegister(_smBlankCheckType);
+            _verifyExpectedReg = dutHardware.GetRegister(12);
+            _verifyActualReg = dutHardware.GetRegister(13);
+            _verify_address = dutHardware.GetRegister(14);
             _verifyStatusReg = dutHardware.GetRegister(15);
             _manual_direction_reg = dutHardware.GetRegister(16);
             _manual_data_reg = dutHardware.GetRegister(17);
@@ -430,14 +430,14 @@ namespace AlgoApi
         {
             //byteCount valid values 1/2/3/4/5
 
-            uint ModeCnt = byteCount;
-            uint AddrCnt = 0;
+            uint AddrCnt = byteCount;
+            uint ModeCnt = 0;
 
             if (byteCount >= 4)
             {
-                ModeCnt = _BitCntOfFour;
-                AddrCnt = byteCount - _BitCntOfFour;
-                AddrCnt <<= _smStallCounterBits;
+                AddrCnt = _BitCntOfFour;
+                ModeCnt = byteCount - _BitCntOfFour;
+                ModeCnt <<= _smStallCounterBits;
             }
 
             ResetCommandInterface();
@@ -462,7 +462,7 @@ namespace AlgoApi
             // AddrType4 - 44-41
             // ModetCnt6 - 47-45
             // ModeType8 - 52-49
-            temp = (ModeCnt | AddrCnt);
+            temp = (AddrCnt | ModeCnt);
             temp |= 0xF00 & (command.AddrBusWidth << 8);
             temp |= 0x0F00_0000 & (command.AddrBusWidth << 24);
             _addrAndMode_WidthAndCntReg.Write(temp);
@@ -1072,10 +1072,10 @@ namespace AlgoApi
         public void EnableWren2(byte wren2Cnt = 0, byte wren20 = 0, byte wren21 = 0, byte wren22 = 0, byte wren23 = 0)
         {
             _clk_divisor.WriteBitMask(wren2Cnt, _smStallCounterBits, _BitCntOfEight);
-            _wren2_cmd_reg.WriteBitMask(wren20, 0, _BitCntOfEight);
-            _wren2_cmd_reg.WriteBitMask(wren21, _BitCntOfEight, _BitCntOfEight);
-            _wren2_cmd_reg.WriteBitMask(wren22, _BitCntOfEight + _BitCntOfEight, _BitCntOfEight);
-            _wren2_cmd_reg.WriteBitMask(wren23, _smRdWrtBit + _smReadProvide4kBuffer, _BitCntOfEight);
+            _wren2_cmd_reg.WriteBitMask(wren20, _smAddressByte0, _BitCntOfEight);
+            _wren2_cmd_reg.WriteBitMask(wren21, _smAddressByte1, _BitCntOfEight);
+            _wren2_cmd_reg.WriteBitMask(wren22, _smAddressByte2, _BitCntOfEight);
+            _wren2_cmd_reg.WriteBitMask(wren23, _smAddressByte3, _BitCntOfEight);
         }
         #endregion
 
