@@ -221,7 +221,7 @@ namespace AlgoApi
             _address_in_reg.Write(address);
             _addrAndMode_WidthAndCntReg.Write(0x0100_0100 | addressByteCount);
             _dummyCntDataWidth.Write(0x101);
-            _cmd_reg.Write((uint)command);
+            _cmd_reg.Write(command);
 
             if (WaitForSmNotBusyStatus(10U, out statusValue))
             {
@@ -256,7 +256,7 @@ namespace AlgoApi
             temp |= 0x0F00 & (((uint)busWidth) << 8);
             _addrAndMode_WidthAndCntReg.Write(temp);
 
-            _cmd_reg.Write((uint)command);
+            _cmd_reg.Write(command);
             if (WaitForSmNotBusyStatus(10U, out statusValue))
             {
                 Console.WriteLine($"  SendCommand() ERROR  0x{statusValue:X}");
@@ -629,7 +629,7 @@ namespace AlgoApi
             }
             else
             {
-                if ((value & ((uint)BitSet << _smFpgaBlankCheckEnable)) == ((uint)BitSet << _smFpgaBlankCheckEnable))
+                if ((value & (BitSet << _smFpgaBlankCheckEnable)) == (BitSet << _smFpgaBlankCheckEnable))
                 {
                     uint address = _verify_address.Read();
                     uint expected = _verifyExpectedReg.Read();
@@ -752,14 +752,14 @@ namespace AlgoApi
 
             ChipSelectPin(false, _chipSelect == 8 ? 2 : 1);
             _control_reg.WriteBitMask(ManualWriteMode | _chipSelect, _smRdWrtBit, _BitCntOfSix);       // Manual Write Mode
-            _cmd_reg.Write((uint)command);
+            _cmd_reg.Write(command);
             WaitForSmNotBusyStatus(timeout, out uint statusValue);
 
             _control_reg.WriteBitMask(ManualReadMode | _chipSelect, _smRdWrtBit, _BitCntOfSix);    // Manual Read Mode
             for (uint i = 0; i < dataLength; i += 4)
             {
                 _spi_page_size.Write(BitsSet0x4);
-                _cmd_reg.Write((uint)command);
+                _cmd_reg.Write(command);
 
                 WaitForSmNotBusyStatus(timeout, out statusValue);
 

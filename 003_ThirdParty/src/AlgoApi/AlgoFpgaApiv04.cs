@@ -64,15 +64,15 @@ namespace AlgoApi
             _status_finished_mask.Write(command.StatusCheckMask);
             _status_error_mask.Write(command.StatusCheckError);
 
-            uint cmdDataWidth = (command.Dummy & (uint)0x0F) << 16;
-            cmdDataWidth |= (command.CmdBusWidth & (uint)0x0F) << 8;
-            cmdDataWidth |= command.DataBusWidth & (uint)0x0F;
+            uint cmdDataWidth = (command.Dummy & 0x0F) << 16;
+            cmdDataWidth |= (command.CmdBusWidth & 0x0F) << 8;
+            cmdDataWidth |= command.DataBusWidth & 0x0F;
             _dummyCntDataWidth.Write(cmdDataWidth);
 
             uint cmdWidth = command.AddressByteCount;
-            cmdWidth |= (command.AddrBusWidth & (uint)0x0F) << 8;
-            cmdWidth |= (command.ModeByteCount & (uint)0x0F) << 16;
-            cmdWidth |= (command.AddrBusWidth & (uint)0x0F) << 24;
+            cmdWidth |= (command.AddrBusWidth & 0x0F) << 8;
+            cmdWidth |= (command.ModeByteCount & 0x0F) << 16;
+            cmdWidth |= (command.AddrBusWidth & 0x0F) << 24;
             _addrAndMode_WidthAndCntReg.Write(cmdWidth);
 
             _mode_reg.Write(command.ModeValue);
@@ -123,14 +123,14 @@ namespace AlgoApi
             _status_finished_mask.Write(command.StatusCheckMask);
             _status_error_mask.Write(command.StatusCheckError);
 
-            uint commandAndData = (command.Dummy & (uint)0x0F) << 16;
-            commandAndData |= (command.CmdBusWidth & (uint)0x0F) << 8;
-            commandAndData |= (command.DataBusWidth & (uint)0x0F);
+            uint commandAndData = (command.Dummy & 0x0F) << 16;
+            commandAndData |= (command.CmdBusWidth & 0x0F) << 8;
+            commandAndData |= (command.DataBusWidth & 0x0F);
             _dummyCntDataWidth.Write(commandAndData);
 
             uint commandAndAdress = 1 << 24;
             commandAndAdress |= command.AddressByteCount;
-            commandAndAdress |= (command.AddrBusWidth & (uint)0x0F) << 8;
+            commandAndAdress |= (command.AddrBusWidth & 0x0F) << 8;
             _addrAndMode_WidthAndCntReg.Write(commandAndAdress);
 
             _address_in_reg.Write(address);
@@ -177,15 +177,15 @@ namespace AlgoApi
 
             //.... _status_cmd NOT USED   FOR READS.
 
-            uint commandAndData = (command.Dummy & (uint)0x0FFFF) << 16;
-            commandAndData |= (command.CmdBusWidth & (uint)0x0F) << 8;
-            commandAndData |= (command.DataBusWidth & (uint)0x0F);
+            uint commandAndData = (command.Dummy & 0x0FFFF) << 16;
+            commandAndData |= (command.CmdBusWidth & 0x0F) << 8;
+            commandAndData |= (command.DataBusWidth & 0x0F);
             _dummyCntDataWidth.Write(commandAndData);
 
             uint commandAndAdress = command.AddressByteCount;
-            commandAndAdress |= (command.AddrBusWidth & (uint)0x0F) << 8;
-            commandAndAdress |= (command.ModeByteCount & (uint)0x0F) << 16;
-            commandAndAdress |= (command.AddrBusWidth & (uint)0x0F) << 24;
+            commandAndAdress |= (command.AddrBusWidth & 0x0F) << 8;
+            commandAndAdress |= (command.ModeByteCount & 0x0F) << 16;
+            commandAndAdress |= (command.AddrBusWidth & 0x0F) << 24;
             _addrAndMode_WidthAndCntReg.Write(commandAndAdress);
 
             _mode_reg.Write(command.ModeValue);
@@ -231,16 +231,16 @@ namespace AlgoApi
 
             ResetCommandInterface();
 
-            uint commandAndData = (command.Dummy & (uint)0x0FFFF) << 16;
-            commandAndData |= (command.CmdBusWidth & (uint)0x0F) << 8;
-            commandAndData |= (command.DataBusWidth & (uint)0x0F);
+            uint commandAndData = (command.Dummy & 0x0FFFF) << 16;
+            commandAndData |= (command.CmdBusWidth & 0x0F) << 8;
+            commandAndData |= (command.DataBusWidth & 0x0F);
             _dummyCntDataWidth.Write(commandAndData);
 
-            int commandAndAdress = (int)command.AddressByteCount & 0x0F;
-            commandAndAdress |= (int)(command.AddrBusWidth & (uint)0x0F) << 8;
-            commandAndAdress |= (int)(command.ModeByteCount & (uint)0x0F) << 16;
-            commandAndAdress |= (int)(command.AddrBusWidth & (uint)0x0F) << 24;
-            _addrAndMode_WidthAndCntReg.Write((uint)commandAndAdress);
+            uint commandAndAdress = command.AddressByteCount & 0x0F;
+            commandAndAdress |= (command.AddrBusWidth & 0x0F) << 8;
+            commandAndAdress |= (command.ModeByteCount & 0x0F) << 16;
+            commandAndAdress |= (command.AddrBusWidth & 0x0F) << 24;
+            _addrAndMode_WidthAndCntReg.Write(commandAndAdress);
 
             _mode_reg.Write(command.ModeValue);
 
@@ -296,14 +296,14 @@ namespace AlgoApi
             _status_finished_mask.Write(command.StatusCheckMask);
             _status_error_mask.Write(command.StatusCheckError);
 
-            uint cmdDataWidth = ((command.Dummy & (uint)0x0FFFF) << 16);
-            cmdDataWidth |= ((command.CmdBusWidth & (uint)0x0F) << 8);
-            cmdDataWidth |= (command.DataBusWidth & (uint)0x0F);
+            uint cmdDataWidth = ((command.Dummy & 0x0FFFF) << 16);
+            cmdDataWidth |= ((command.CmdBusWidth & 0x0F) << 8);
+            cmdDataWidth |= (command.DataBusWidth & 0x0F);
             _dummyCntDataWidth.Write(cmdDataWidth);
 
             uint cmdWidth = 1 << 24;
             cmdWidth |= command.AddressByteCount;
-            cmdWidth |= ((command.CmdBusWidth & (uint)0x0F) << 8);
+            cmdWidth |= ((command.CmdBusWidth & 0x0F) << 8);
 
             _addrAndMode_WidthAndCntReg.Write(cmdWidth);
 
@@ -344,14 +344,14 @@ namespace AlgoApi
             byte[] temp = new byte[numberOfPages * pageSize];
             ResetCommandInterface();
 
-            uint commandAndData = (command.Dummy & (uint)0x0FFFF) << 16;
-            commandAndData |= (command.CmdBusWidth & (uint)0x0F) << 8; //Single, Quad, Octal
-            commandAndData |= (command.DataBusWidth & (uint)0x0F); //Single, Quad, Octal
+            uint commandAndData = (command.Dummy & 0x0FFFF) << 16;
+            commandAndData |= (command.CmdBusWidth & 0x0F) << 8; //Single, Quad, Octal
+            commandAndData |= (command.DataBusWidth & 0x0F); //Single, Quad, Octal
             _dummyCntDataWidth.Write(commandAndData);
 
             uint cmdWidth = (1 << 24);  //Always
             cmdWidth |= command.AddressByteCount;
-            cmdWidth |= ((command.CmdBusWidth & (uint)0x0F) << 8);
+            cmdWidth |= ((command.CmdBusWidth & 0x0F) << 8);
             _addrAndMode_WidthAndCntReg.Write(cmdWidth);
 
             _timeout.Write(8000000);
@@ -390,10 +390,10 @@ namespace AlgoApi
                     {
                         if (dataIndex < temp.Length)
                         {
-                            if (byteCount == 0) { temp[dataIndex++] = (byte)(tempSnap & (uint)0xFF); }
-                            if (byteCount == 1) { temp[dataIndex++] = (byte)((tempSnap >> 8) & (uint)0xFF); }
-                            if (byteCount == 2) { temp[dataIndex++] = (byte)((tempSnap >> 16) & (uint)0xFF); }
-                            if (byteCount == 3) { temp[dataIndex++] = (byte)((tempSnap >> 24) & (uint)0xFF); }
+                            if (byteCount == 0) { temp[dataIndex++] = (byte)(tempSnap & 0xFF); }
+                            if (byteCount == 1) { temp[dataIndex++] = (byte)((tempSnap >> 8) & 0xFF); }
+                            if (byteCount == 2) { temp[dataIndex++] = (byte)((tempSnap >> 16) & 0xFF); }
+                            if (byteCount == 3) { temp[dataIndex++] = (byte)((tempSnap >> 24) & 0xFF); }
                         }
                     }
                 }
@@ -426,14 +426,14 @@ namespace AlgoApi
 
             ResetCommandInterface();
 
-            uint commandAndData = (command.Dummy & (uint)0x0FFFF) << 16;
-            commandAndData |= (command.CmdBusWidth & (uint)0x0F) << 8;
-            commandAndData |= (command.DataBusWidth & (uint)0x0F);
+            uint commandAndData = (command.Dummy & 0x0FFFF) << 16;
+            commandAndData |= (command.CmdBusWidth & 0x0F) << 8;
+            commandAndData |= (command.DataBusWidth & 0x0F);
             _dummyCntDataWidth.Write(commandAndData);
 
             uint commandAndAdress = (1 << 24);
             commandAndAdress |= command.AddressByteCount;
-            commandAndAdress |= (command.AddrBusWidth & (uint)0x0F) << 8;
+            commandAndAdress |= (command.AddrBusWidth & 0x0F) << 8;
             _addrAndMode_WidthAndCntReg.Write(commandAndAdress);
 
             _address_in_reg.Write(addressValue);

@@ -196,10 +196,10 @@ namespace DorvaTix.StdOperations
                 commandType,
                 counterAddress,
                 0,
-                (byte)RootValue[0],
-                (byte)RootValue[1],
-                (byte)RootValue[2],
-                (byte)RootValue[3]
+                RootValue[0],
+                RootValue[1],
+                RootValue[2],
+                RootValue[3]
             };
             Logger.Info(_api.CreateStringFromBuffer(" hmacMessage2: ", m_hmacMessageBytes));
 
@@ -218,11 +218,11 @@ namespace DorvaTix.StdOperations
             }
 
             Logger.Info(_api.CreateStringFromBuffer("Writing Data - Update HMAC Register: ", m_hmacBytes));
-            _api.WriteCmdFifoData(WriteKey, (uint)commandType, m_hmacBytes, false, false);
+            _api.WriteCmdFifoData(WriteKey, commandType, m_hmacBytes, false, false);
 
             Thread.Sleep(100);
 
-            _api.ReadDataFifo(ReadStatus, (uint)commandType, 1, 49, out byte[] rd);
+            _api.ReadDataFifo(ReadStatus, commandType, 1, 49, out byte[] rd);
             Logger.Info(_api.CreateStringFromBuffer("Status Data: ", rd));
 
             if (rd[0] != 0x80)

@@ -102,7 +102,7 @@ namespace DorvaTix.StdOperations
         /// <param name="slice">The slice offset for the starting of the slice being written</param>
         public void EndWrite(IMultiSlice slice)
         {
-            spiApiResponse resp = ((AlgoFpgaApi)_api).EndVerifyData(9000);
+            spiApiResponse resp = _api.EndVerifyData(9000);
             if (resp.Fail)
             {
                 _api.SetCrcLoadValue(0x00u, DutCrcMode.DisableSocketCrcEngine);
@@ -273,7 +273,7 @@ namespace DorvaTix.StdOperations
         public void EndWrite(IMultiSlice slice)
         {
 
-            spiApiResponse resp = ((AlgoFpgaApi)_api).EndVerifyData(9000);
+            spiApiResponse resp = _api.EndVerifyData(9000);
             if (resp.Fail)
             {
                 _parms.Failures = string.Format("{0} Verify {1}", _regionName, resp.ResponseString);
@@ -481,7 +481,7 @@ namespace DorvaTix.StdOperations
         public void EndWrite(IMultiSlice slice)
         {
 
-            spiApiResponse resp = ((AlgoFpgaApi)_api).EndVerifyData(9000);
+            spiApiResponse resp = _api.EndVerifyData(9000);
             if (resp.Fail)
             {
                 throw new ViperException(ErrorCodes.BlankCheckFailed, string.Format("{0} Blank Check {1}", _regionName, resp.ResponseString));

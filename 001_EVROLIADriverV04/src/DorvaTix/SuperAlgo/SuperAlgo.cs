@@ -230,7 +230,7 @@ Status Register 3: S23 - S16
             if (enumObj == 4)
             {       
                 Console.WriteLine($"     ****** Add SMART ERASE - BLANK CHECK - Operation to the Queue: " +
-                    $"{((MemoryRegionV3)FlashCrc32).BlankCheckOperation[0].Name}");
+                    $"{FlashCrc32.BlankCheckOperation[0].Name}");
                 driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, new int[] { 0 }));
             }
 
@@ -243,7 +243,7 @@ Status Register 3: S23 - S16
             if ((enumObj == 4) || (enumObj == 3) || (enumObj == 2))
             {
                 Console.WriteLine($"     ****** Add BLANK CHECK Operation to the Queue: " +
-                    $"{((MemoryRegionV3)FlashCrc32).BlankCheckOperation[0].Name} ");
+                    $"{FlashCrc32.BlankCheckOperation[0].Name} ");
                 driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.AfterCheckErase, null, new int[] { 0 }));
             }
 

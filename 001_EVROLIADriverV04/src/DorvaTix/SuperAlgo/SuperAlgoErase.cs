@@ -27,7 +27,7 @@ namespace DorvaTix.SuperAlgo
         public SuperAlgoErase(AlgoFpgaApiv04 api, SuperAlgoParameter parms)
         {
             _parms = parms;
-            _api = (AlgoFpgaApiv04)api;
+            _api = api;
         }
 
         public void Run()

@@ -110,7 +110,7 @@ namespace DorvaTix.SuperAlgo
 
         public void Run()
         {
-            switch ((JobOperation)_parms.JobOperation)
+            switch (_parms.JobOperation)
             {
                 case JobOperation.Program:
                     {
@@ -185,7 +185,7 @@ namespace DorvaTix.SuperAlgo
                                                     0,                                  ////////// inputAddrFlag
                                                     uint.MaxValue                       ////////// opWaitTime 
                                                     );
-                            spiApiResponse tResponse = _api.WriteRegister(tSqCmdPara, (uint)this.IssiStatusReg, 1);
+                            spiApiResponse tResponse = _api.WriteRegister(tSqCmdPara, this.IssiStatusReg, 1);
                             if (tResponse.Fail)
                             {
                                 throw new ViperException(ErrorCodes.PatgenFailure, string.Format(" Failed to write Status Register - Status:0x{0:X8} - {1}  ",
@@ -208,7 +208,7 @@ namespace DorvaTix.SuperAlgo
                                                     0,                                  ////////// inputAddrFlag
                                                     uint.MaxValue                       ////////// opWaitTime 
                                                     );
-                                spiApiResponse tResponseF = _api.WriteRegister(tSqCmdParaF, (uint)this.IssiFunctionRegister, 1);
+                                spiApiResponse tResponseF = _api.WriteRegister(tSqCmdParaF, this.IssiFunctionRegister, 1);
                                 if (tResponseF.Fail)
                                 {
                                     throw new ViperException(ErrorCodes.PatgenFailure, string.Format(" Failed to write Function Register - Status:0x{0:X8} - {1}  ",
@@ -232,7 +232,7 @@ namespace DorvaTix.SuperAlgo
                                                     0,                                  ////////// inputAddrFlag
                                                     uint.MaxValue                       ////////// opWaitTime 
                                                     );
-                                spiApiResponse tResponseR = _api.WriteRegister(tSqCmdParaR, (uint)this.IssiReadRegister, 1);
+                                spiApiResponse tResponseR = _api.WriteRegister(tSqCmdParaR, this.IssiReadRegister, 1);
                                 if (tResponseR.Fail)
                                 {
                                     throw new ViperException(ErrorCodes.PatgenFailure, string.Format(" Failed to write Read Register - Status:0x{0:X8} - {1}  ",
@@ -261,7 +261,7 @@ namespace DorvaTix.SuperAlgo
                                                     0,                                  ////////// inputAddrFlag
                                                     uint.MaxValue                       ////////// opWaitTime 
                                                     );
-                                spiApiResponse tResponseE = _api.WriteRegister(tSqCmdParaE, (uint)this.IssiExtReadRegister, 1);
+                                spiApiResponse tResponseE = _api.WriteRegister(tSqCmdParaE, this.IssiExtReadRegister, 1);
                                 if (tResponseE.Fail)
                                 {
                                     throw new ViperException(ErrorCodes.PatgenFailure, string.Format(" Failed to write Extended Read Register - Status:0x{0:X8} - {1}  ",

@@ -169,7 +169,7 @@ namespace DorvaTix.SuperAlgo
                         // Read Security Register Command = 0x2B -> 1 Byte
                         readResponse = _api.ReadSpecialData(0x2B, 1, 10, 0);
                         Logger.Info(_api.CreateStringFromBuffer("Read - Security Register: ", readResponse.ResponseData));
-                        McxSecurityReg = (byte)((byte)readResponse.ResponseData[0] & _parms.Mcx25RegisterMask[2]);
+                        McxSecurityReg = (byte)(readResponse.ResponseData[0] & _parms.Mcx25RegisterMask[2]);
                     }
                     else if (_parms.SelectedDevice == SelectedDevice.Winbond)
                     {

@@ -183,18 +183,18 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             {
                 StdParameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.Verify;
 
-                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[0], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1], null));
 
                 if (jobOperation == 0)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[2], null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[2], null));
 
                 int jobBce = Convert.ToInt32(JobBceProcessEnum);
                 if (jobBce == (int)JobBceProcess.SmartErase)
                     queue.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, new int[1]));
 
                 if (jobBce == (int)JobBceProcess.SmartErase || jobBce == (int)JobBceProcess.BlankCheckErase || jobBce == (int)JobBceProcess.Erase)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, (IOperation)EraseOperation, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
 
                 if (jobBce == (int)JobBceProcess.SmartErase || jobBce == (int)JobBceProcess.BlankCheckErase || jobBce == (int)JobBceProcess.BlankCheck)
                     queue.Enqueue(new DriverOperation(DriverOperationType.AfterCheckErase, null, new int[1]));
@@ -220,8 +220,8 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             {
                 StdParameters.JobOperation = JobOperation.Read;
 
-                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[0], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1], null));
 
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))
                     queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
@@ -230,8 +230,8 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                     throw new ViperException(ErrorCodes.DriverOperationError, "ConstructOperationQueue has been called without a region enabled.");
             }
 
-            if (((IOperation)PostRegionOperations[0]).Enabled)
-                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, (IOperation)PostRegionOperations[0], null));
+            if (PostRegionOperations[0].Enabled)
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PostRegionOperations[0], null));
 
             return queue;
         }
