@@ -216,7 +216,7 @@ namespace AlgoAltEpcs
             }
             else if (type == ExecutionFlowType.Read)
             {
-                Parameters.JobOperation = 0x00;
+                Parameters.JobOperation = JobOperation.None;
                 operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
                 //Read Test 
                 if (enabledRegions != null && enabledRegions.Length > 0)

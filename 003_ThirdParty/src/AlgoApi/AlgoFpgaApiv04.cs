@@ -82,10 +82,10 @@ namespace AlgoApi
             _pageSizeIncrement.Write(pageSizeInc);
             _spi_read_bytes.Write(0); //not applicable so set zero
 
-            _control_reg.WriteBitMask(0, 6, 1); //Disable Addressing during Status check
-            _control_reg.WriteBitMask(1, 0, 1); //Enable Perform Wren
-            _control_reg.WriteBitMask(1, 1, 1); // Verify Status before good.
-            _control_reg.WriteBitMask(3, 4, 2); // Erase=1, no address; Two wires for data.
+            _control_reg.WriteBitMask(BitReset, _smVerifyEnableBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitSet, _smRdWrtBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitSet, _smWrtEnableCmdBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitsSet0x3, _smTransactionTypeCtrlBits, _BitCntOfTwo); // Erase=1, no address; Two wires for data.
 
             _cmd_reg.Write(command.Instruction);
 
@@ -140,10 +140,10 @@ namespace AlgoApi
             _spi_read_bytes.Write(bytesToProgram); // write only.
             _pageSizeIncrement.Write((uint)pageSizeInc);
 
-            _control_reg.WriteBitMask(0, 6, 1); //Disable Addressing during Status check
-            _control_reg.WriteBitMask(1, 0, 1); //Enable Perform Wren
-            _control_reg.WriteBitMask(1, 1, 1); // Verify Status before good.
-            _control_reg.WriteBitMask(0, 4, 2); // Write / Read = 0 , Two wires for data.
+            _control_reg.WriteBitMask(BitReset, _smVerifyEnableBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitSet, _smRdWrtBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitSet, _smWrtEnableCmdBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo); // Write / Read = 0 , Two wires for data.
 
             _cmd_reg.Write(command.Instruction);
 
@@ -197,9 +197,9 @@ namespace AlgoApi
             _spi_read_bytes.Write(bytesToVerify);
             _pageSizeIncrement.Write((uint)pageSizeInc);
 
-            _control_reg.WriteBitMask(0, 0, 1); //Disable Wait Write Successfull.
-            _control_reg.WriteBitMask(1, 6, 1); //Disable Addressing during Status check
-            _control_reg.WriteBitMask(0, 4, 2); // Write / Read = 0 , Two wires for data.
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfOne); //Disable Wait Write Successfull.
+            _control_reg.WriteBitMask(BitSet, _smVerifyEnableBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo); // Write / Read = 0 , Two wires for data.
 
             _cmd_reg.Write(command.Instruction);
 
@@ -253,9 +253,9 @@ namespace AlgoApi
 
             _spi_read_bytes.Write(0); //not applicable so set zero
 
-            _control_reg.WriteBitMask(0, 0, 2);
-            _control_reg.WriteBitMask(0, 4, 2);
-            _control_reg.WriteBitMask(1, 24, 1);
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfTwo);
+            _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo);
+            _control_reg.WriteBitMask(BitSet, _smReadProvide4kBuffer, _BitCntOfOne);
 
             Thread.Sleep(_threadSleepcnt);
             _cmd_reg.Write(command.Instruction);
@@ -311,21 +311,21 @@ namespace AlgoApi
             _spi_page_count.Write(1);
             _spi_page_size.Write((uint)data.Length);
             
-            _control_reg.WriteBitMask((uint)(doCheck ? 0 : 1) , 30, 1);
+            _control_reg.WriteBitMask((uint)(doCheck ? 0 : 1), _smSkipStatusCheck, _BitCntOfOne);
 
-            _control_reg.WriteBitMask(0, 6, 1);
-            _control_reg.WriteBitMask(1, 0, 1);
-            _control_reg.WriteBitMask((uint)(doWren ? 1 : 0), 1, 1);
-            _control_reg.WriteBitMask(0, 4,2);
+            _control_reg.WriteBitMask(BitReset, _smVerifyEnableBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitSet, _smRdWrtBit, _BitCntOfOne);
+            _control_reg.WriteBitMask((uint)(doWren ? 1 : 0), _smWrtEnableCmdBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo);
 
-            _control_reg.WriteBitMask(1, 25, 1);
+            _control_reg.WriteBitMask(BitSet, _smDmaBypassEnable, _BitCntOfOne);
 
             _cmd_reg.Write(command.Instruction);
 
             spiApiResponse r = EndVerifyData(20000);
 
-            _control_reg.WriteBitMask(0, 30, 1);
-            _control_reg.WriteBitMask(0, 25, 1);
+            _control_reg.WriteBitMask(BitReset, _smSkipStatusCheck, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitReset, _smDmaBypassEnable, _BitCntOfOne);
 
             return r;
         }
@@ -361,9 +361,9 @@ namespace AlgoApi
             _spi_page_count.Write(numberOfPages);
             _fifoTranferSize.Write(pageSize * numberOfPages);
 
-            _control_reg.WriteBitMask(0, 0, 2);
-            _control_reg.WriteBitMask(0, 4, 2);
-            _control_reg.WriteBitMask(1, 25, 1); //Algo Read
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfTwo);
+            _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo);
+            _control_reg.WriteBitMask(BitSet, _smDmaBypassEnable, _BitCntOfOne); //Algo Read
 
             Thread.Sleep(_threadSleepcnt);
             _cmd_reg.Write(command.Instruction);
@@ -399,7 +399,7 @@ namespace AlgoApi
                 }
             }
 
-            _control_reg.WriteBitMask(0, 25, 1); //Clear. Set by at the beginning of next operation.
+            _control_reg.WriteBitMask(BitReset, _smDmaBypassEnable, _BitCntOfOne); //Clear. Set by at the beginning of next operation.
             dataBytes = temp;
             return r;
         }
@@ -441,17 +441,17 @@ namespace AlgoApi
 
             _spi_page_size.Write((uint)pageLength);
 
-            _control_reg.WriteBitMask(0, 0, 1); //Disable Wait Write Successfull.
-            _control_reg.WriteBitMask(1, 6, 1); //Disable Addressing during Status check
-            _control_reg.WriteBitMask(0, 4, 2); // Write / Read = 0 , Two wires for data.
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfOne); //Disable Wait Write Successfull.
+            _control_reg.WriteBitMask(BitSet, _smVerifyEnableBit, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo); // Write / Read = 0 , Two wires for data.
 
-            _control_reg.WriteBitMask(1, 31, 1); // Blank  Check = 1
-            _control_reg.WriteBitMask(1, 14, 1);
+            _control_reg.WriteBitMask(BitSet, _smFpgaBlankCheckEnable, _BitCntOfOne); // Blank  Check = 1
+            _control_reg.WriteBitMask(BitSet, _smBlankCheckType, _BitCntOfOne);
 
             _cmd_reg.Write(command.Instruction);
 
             spiApiResponse res = EndVerifyData(9000);
-            _control_reg.WriteBitMask(0, 31, 1); // Blank  Check = 0
+            _control_reg.WriteBitMask(BitReset, _smFpgaBlankCheckEnable, _BitCntOfOne); // Blank  Check = 0
 
             return res;
         }

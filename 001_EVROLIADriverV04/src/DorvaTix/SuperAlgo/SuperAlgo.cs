@@ -208,7 +208,7 @@ Status Register 3: S23 - S16
 
         if (type == ExecutionFlowType.Program)
         {
-            StdParameters.JobOperation = (operationEnum == 0) ? JobOperation.Program : JobOperation.Verify;
+            StdParameters.JobOperation = (operationEnum == (int)JobProgVerifyProcess.ProgrammingVerify) ? JobOperation.Program : JobOperation.Verify;
 
             if (PreRegionOperations[0].Enabled)
             {
@@ -216,7 +216,7 @@ Status Register 3: S23 - S16
                 driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
             }
 
-            if (operationEnum == 0)
+            if (operationEnum == (int)JobProgVerifyProcess.ProgrammingVerify)
             {
                 Console.WriteLine($" ********** Programming/Verify: Add Operation to the Queue: {PreRegionOperations[1].Name} ");
                 driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1]));
@@ -227,20 +227,20 @@ Status Register 3: S23 - S16
 
             Console.WriteLine($" ----> B C E - Value: {enumObj} ");
 
-            if (enumObj == 4)
+            if (enumObj == (int)JobBceProcess.SmartErase)
             {       
                 Console.WriteLine($"     ****** Add SMART ERASE - BLANK CHECK - Operation to the Queue: " +
                     $"{FlashCrc32.BlankCheckOperation[0].Name}");
                 driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.BeforeCheckErase, null, new int[] { 0 }));
             }
 
-            if ((enumObj == 4) || (enumObj == 3) || (enumObj == 1))
+            if ((enumObj == (int)JobBceProcess.SmartErase) || (enumObj == (int)JobBceProcess.BlankCheckErase) || (enumObj == (int)JobBceProcess.Erase))
             {
                 Console.WriteLine($"     ****** Add ERASE Operation to the Queue: {EraseOperation.Name} ");
                 driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
             }
 
-            if ((enumObj == 4) || (enumObj == 3) || (enumObj == 2))
+            if ((enumObj == (int)JobBceProcess.SmartErase) || (enumObj == (int)JobBceProcess.BlankCheckErase) || (enumObj == (int)JobBceProcess.BlankCheck))
             {
                 Console.WriteLine($"     ****** Add BLANK CHECK Operation to the Queue: " +
                     $"{FlashCrc32.BlankCheckOperation[0].Name} ");
@@ -250,14 +250,14 @@ Status Register 3: S23 - S16
             // Add Programming and Verify Operations
             if ((enabledRegions != null) && (enabledRegions.Contains(0)))
             {
-                if (operationEnum == 0)
+                if (operationEnum == (int)JobProgVerifyProcess.ProgrammingVerify)
                 {
                     Console.WriteLine(" -->> Add Programming & Verify to the Queue");
                     driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[] { 0 }));
                     driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                 }
 
-                if (operationEnum == 1)
+                if (operationEnum == (int)JobProgVerifyProcess.VerifyOnly)
                 {
                     Console.WriteLine(" -->> Add Verify only to the Queue");
                     driverOperationObjs.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));

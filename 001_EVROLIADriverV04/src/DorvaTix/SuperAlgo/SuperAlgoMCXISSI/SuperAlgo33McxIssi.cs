@@ -181,12 +181,12 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             int jobOperation = Convert.ToInt32(JobProcessEnum);
             if (type == ExecutionFlowType.Program)
             {
-                StdParameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.Verify;
+                StdParameters.JobOperation = (jobOperation == (int)JobProgVerifyProcess.ProgrammingVerify) ? JobOperation.Program : JobOperation.Verify;
 
                 queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
                 queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1], null));
 
-                if (jobOperation == 0)
+                if (jobOperation == (int)JobProgVerifyProcess.ProgrammingVerify)
                     queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[2], null));
 
                 int jobBce = Convert.ToInt32(JobBceProcessEnum);
@@ -204,13 +204,13 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                     switch (jobOperation)
                     {
                         // ProgramRead
-                        case 0:
+                        case (int)JobProgVerifyProcess.ProgrammingVerify:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[1]));
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[1]));
                             break;
 
                         // VerifyRead
-                        case 1:
+                        case (int)JobProgVerifyProcess.VerifyOnly:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[1]));
                             break;
                     }
