@@ -85,9 +85,9 @@ namespace AlgoAltEpcs
                     0xFFFFFFFF
                 );
 
-                for (uint adr = 0; adr < (_parms.NumUserPages * 256 / sectorSize); adr += 16)
+                for (uint sector = 0; sector < (_parms.NumUserPages * 256 / sectorSize); sector += 16)
                 {
-                    uint eraseAddress = adr * sectorSize;
+                    uint eraseAddress = sector * sectorSize;
                     _api.EraseDevice(eraseDevice, 16, sectorSize, eraseAddress , sectorSize);
                     spiApiResponse eraseDeviceResp = _api.EndVerifyData(20000);
                     if (eraseDeviceResp.Fail)

@@ -62,7 +62,7 @@ namespace AlgoApi
         public virtual bool DoContinuityTest()
         {
             List<IPinResource> resource;
-            List<IPinResource> passList;
+            List<IPinResource> failList;
 
             if (PinResourceFilter == null || PinResourceFilter.Length == 0)
             {
@@ -98,15 +98,15 @@ namespace AlgoApi
                 } 
             }
 
-            passList = Control.DutContinuityCheck(Dut, resource);
+            failList = Control.DutContinuityCheck(Dut, resource);
 
-            if (passList.Count != 0)
+            if (failList.Count != 0)
             {
                 StringBuilder stringBuilderConti = new StringBuilder();
 
                 Control.SetDutDisplay(Dut, DutState.Fail);
                 stringBuilderConti.AppendLine(String.Format("DUT {0} Continuity FAIL, on following pins:", Dut.Id));
-                foreach (IPinResource pin in passList)
+                foreach (IPinResource pin in failList)
                 {
                     stringBuilderConti.AppendLine(String.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(pin.PinName)));
                 }

@@ -98,14 +98,14 @@ namespace DorvaTix.StdOperations
             }
             Logger.Info(_api.CreateStringFromBuffer(" Root Key: ", RootKey));
 
-            byte[] m_hmacMessageBytes = new byte[4];
-            m_hmacMessageBytes[0] = 0x9B;
-            m_hmacMessageBytes[1] = (byte)cmdAddress;
-            m_hmacMessageBytes[2] = CommandType;
-            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage: ", m_hmacMessageBytes));
+            byte[] hmacMessageBytes = new byte[4];
+            hmacMessageBytes[0] = 0x9B;
+            hmacMessageBytes[1] = (byte)cmdAddress;
+            hmacMessageBytes[2] = CommandType;
+            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage: ", hmacMessageBytes));
 
             Logger.Info(_api.CreateStringFromBuffer(" hmacKey: ", RootKey));
-            byte[] response = CreateToken(m_hmacMessageBytes, RootKey);
+            byte[] response = CreateToken(hmacMessageBytes, RootKey);
             Logger.Info(_api.CreateStringFromBuffer("HMAC-SHA256 Signature: ", response));
 
             // upper portion of Device HMAC
@@ -116,20 +116,20 @@ namespace DorvaTix.StdOperations
             }
 
             // This is the HMAC buffer for write operation
-            byte[] m_hmacBytes = new byte[62];
-            m_hmacBytes[0] = CommandType;
+            byte[] hmacBytes = new byte[62];
+            hmacBytes[0] = CommandType;
             for (byte i = 0; i < 32; ++i)
             {
-                m_hmacBytes[2 + i] = RootKey[i];
+                hmacBytes[2 + i] = RootKey[i];
             }
             for (byte i = 0; i < 28; ++i)
             {
-                m_hmacBytes[34 + i] = HMAC_Signature[i];
+                hmacBytes[34 + i] = HMAC_Signature[i];
             }
 
-            Logger.Info(_api.CreateStringFromBuffer("Writing Data - Set Key: ", m_hmacBytes));
+            Logger.Info(_api.CreateStringFromBuffer("Writing Data - Set Key: ", hmacBytes));
 
-            _api.WriteCmdFifoData(WriteKey, cmdAddress, m_hmacBytes, false, false);
+            _api.WriteCmdFifoData(WriteKey, cmdAddress, hmacBytes, false, false);
 
 
             _api.ReadDataFifo(ReadStatus, cmdAddress, 1, 49, out rd);
@@ -177,48 +177,48 @@ namespace DorvaTix.StdOperations
         private void UpdateHmac(byte[] rootKey, byte commandType, byte counterAddress)
         {
             // This is the HMAC buffer for write operation
-            byte[] m_hmacBytes = new byte[38];
-            m_hmacBytes[0] = counterAddress;
+            byte[] hmacBytes = new byte[38];
+            hmacBytes[0] = counterAddress;
 
             // New HMAC key data
-            byte[] RootValue = new byte[4] { 0x12, 0x34, 0x56, 0x78 };
-            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage1: ", RootValue));
+            byte[] newHmacKey = new byte[4] { 0x12, 0x34, 0x56, 0x78 };
+            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage1: ", newHmacKey));
 
             Logger.Info(_api.CreateStringFromBuffer(" hmacKey1: ", rootKey));
-            byte[] response1 = CreateToken(RootValue, rootKey);
+            byte[] response1 = CreateToken(newHmacKey, rootKey);
             Logger.Info(_api.CreateStringFromBuffer("HMAC-SHA256 Signature1: ", response1));
 
 
             // Update HMAC command message signed with the derived HMAC key
-            byte[] m_hmacMessageBytes = new byte[8]
+            byte[] hmacMessageBytes = new byte[8]
             {
                 0x9B,
                 commandType,
                 counterAddress,
                 0,
-                RootValue[0],
-                RootValue[1],
-                RootValue[2],
-                RootValue[3]
+                newHmacKey[0],
+                newHmacKey[1],
+                newHmacKey[2],
+                newHmacKey[3]
             };
-            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage2: ", m_hmacMessageBytes));
+            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage2: ", hmacMessageBytes));
 
             Logger.Info(_api.CreateStringFromBuffer(" hmacKey2: ", response1));
-            byte[] response = CreateToken(m_hmacMessageBytes, response1);
+            byte[] response = CreateToken(hmacMessageBytes, response1);
             Logger.Info(_api.CreateStringFromBuffer("HMAC-SHA256 Signature2: ", response));
 
             for (byte i = 0; i < 4; ++i)
             {
-                m_hmacBytes[2 + i] = RootValue[i];
+                hmacBytes[2 + i] = newHmacKey[i];
             }
 
             for (byte i = 0; i < 32; ++i)
             {
-                m_hmacBytes[6 + i] = response[i];
+                hmacBytes[6 + i] = response[i];
             }
 
-            Logger.Info(_api.CreateStringFromBuffer("Writing Data - Update HMAC Register: ", m_hmacBytes));
-            _api.WriteCmdFifoData(WriteKey, commandType, m_hmacBytes, false, false);
+            Logger.Info(_api.CreateStringFromBuffer("Writing Data - Update HMAC Register: ", hmacBytes));
+            _api.WriteCmdFifoData(WriteKey, commandType, hmacBytes, false, false);
 
             Thread.Sleep(100);
 

@@ -21,6 +21,7 @@ namespace DorvaTix.SuperAlgo
     {
         WRSR = 0x01,
         RDSR = 0x05,
+        WREN = 0x06,
         RDCR = 0x15,
         RDSCUR = 0x2B,
         WRGSR = 0x2F,
@@ -33,36 +34,13 @@ namespace DorvaTix.SuperAlgo
     {
         WRSR = 0x01,
         RDSR = 0x05,
+        WREN = 0x06,
         RDAB = 0x14,
         WRAB = 0x15,
         WRFR = 0x42,
         RDFR = 0x48,
         WRRR = 0x65,
         WEAR = 0x85,
-    }
-
-    /// <summary>
-    /// Status check command of a register write.
-    /// </summary>
-    public enum eModeSel
-    {
-        EnMode_2 = 0x05,
-    }
-
-    /// <summary>
-    /// Write enable command of a register write.
-    /// </summary>
-    public enum eLfsmMode
-    {
-        Serial = 0x06,
-    }
-
-    /// <summary>
-    /// Byte count of a register write.
-    /// </summary>
-    public enum eTransferPhases
-    {
-        DATAOUTPUT = 1,
     }
 
     /// <summary>

@@ -122,14 +122,14 @@ namespace DorvaTix.SuperAlgo
                                                 1,                                  ////////// cmdBusMode
                                                 1,                                  ////////// addrBusMode
                                                 1,                                  ////////// dataBusMode
-                                                2,                                  ////////// transferPhase
-                                                0,                                  ////////// dummyCycles
-                                                0,                                  ////////// numOfCycles
-                                                (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                ~0x01u,                             ////////// paramValid
-                                                0,                                  ////////// inputAddrFlag
-                                                uint.MaxValue                       ////////// opWaitTime 
+                                                2,                                  ////////// addressByteCnt
+                                                0,                                  ////////// mode
+                                                0,                                  ////////// dummyClocks
+                                                (uint)eAlgoMcxCmd.RDSR,             ////////// statusCheckCmd
+                                                (uint)eAlgoMcxCmd.WREN,             ////////// writeEnableCmd
+                                                ~0x01u,                             ////////// statusCheckMask
+                                                0,                                  ////////// statusCheckExp
+                                                uint.MaxValue                       ////////// statusCheckError
                                                 );
                             uint tData = (uint)(this.McxConfigReg + (this.McxStatusReg << 8));
 
@@ -149,14 +149,14 @@ namespace DorvaTix.SuperAlgo
                                                 1,                                  ////////// cmdBusMode
                                                 1,                                  ////////// addrBusMode
                                                 1,                                  ////////// dataBusMode
-                                                0,                                  ////////// transferPhase
-                                                0,                                  ////////// dummyCycles
-                                                0,                                  ////////// numOfCycles
-                                                (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                ~0x01u,                             ////////// paramValid
-                                                0,                                  ////////// inputAddrFlag
-                                                uint.MaxValue                       ////////// opWaitTime 
+                                                0,                                  ////////// addressByteCnt
+                                                0,                                  ////////// mode
+                                                0,                                  ////////// dummyClocks
+                                                (uint)eAlgoMcxCmd.RDSR,             ////////// statusCheckCmd
+                                                (uint)eAlgoMcxCmd.WREN,             ////////// writeEnableCmd
+                                                ~0x01u,                             ////////// statusCheckMask
+                                                0,                                  ////////// statusCheckExp
+                                                uint.MaxValue                       ////////// statusCheckError
                                                 );
 
                                 tResponse = _api.WriteRegister(tSqCmdPara, 0, 0);
@@ -176,14 +176,14 @@ namespace DorvaTix.SuperAlgo
                                                     1,                                  ////////// cmdBusMode
                                                     1,                                  ////////// addrBusMode
                                                     1,                                  ////////// dataBusMode
-                                                    (uint)eTransferPhases.DATAOUTPUT,   ////////// transferPhase
-                                                    0,                                  ////////// dummyCycles
-                                                    0,                                  ////////// numOfCycles
-                                                    (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                    (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                    ~0x03u,                             ////////// paramValid
-                                                    0,                                  ////////// inputAddrFlag
-                                                    uint.MaxValue                       ////////// opWaitTime 
+                                                    1,                                  ////////// addressByteCnt
+                                                    0,                                  ////////// mode
+                                                    0,                                  ////////// dummyClocks
+                                                    (uint)eAlgoIssiCmd.RDSR,            ////////// statusCheckCmd
+                                                    (uint)eAlgoIssiCmd.WREN,            ////////// writeEnableCmd
+                                                    ~0x03u,                             ////////// statusCheckMask
+                                                    0,                                  ////////// statusCheckExp
+                                                    uint.MaxValue                       ////////// statusCheckError
                                                     );
                             spiApiResponse tResponse = _api.WriteRegister(tSqCmdPara, this.IssiStatusReg, 1);
                             if (tResponse.Fail)
@@ -199,14 +199,14 @@ namespace DorvaTix.SuperAlgo
                                                     1,                                  ////////// cmdBusMode
                                                     1,                                  ////////// addrBusMode
                                                     1,                                  ////////// dataBusMode
-                                                    (uint)eTransferPhases.DATAOUTPUT,   ////////// transferPhase
-                                                    0,                                  ////////// dummyCycles
-                                                    0,                                  ////////// numOfCycles
-                                                    (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                    (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                    ~0x01u,                             ////////// paramValid
-                                                    0,                                  ////////// inputAddrFlag
-                                                    uint.MaxValue                       ////////// opWaitTime 
+                                                    1,                                  ////////// addressByteCnt
+                                                    0,                                  ////////// mode
+                                                    0,                                  ////////// dummyClocks
+                                                    (uint)eAlgoIssiCmd.RDSR,            ////////// statusCheckCmd
+                                                    (uint)eAlgoIssiCmd.WREN,            ////////// writeEnableCmd
+                                                    ~0x01u,                             ////////// statusCheckMask
+                                                    0,                                  ////////// statusCheckExp
+                                                    uint.MaxValue                       ////////// statusCheckError
                                                     );
                                 spiApiResponse tResponseF = _api.WriteRegister(tSqCmdParaF, this.IssiFunctionRegister, 1);
                                 if (tResponseF.Fail)
@@ -223,14 +223,14 @@ namespace DorvaTix.SuperAlgo
                                                     1,                                  ////////// cmdBusMode
                                                     1,                                  ////////// addrBusMode
                                                     1,                                  ////////// dataBusMode
-                                                    (uint)eTransferPhases.DATAOUTPUT,   ////////// transferPhase
-                                                    0,                                  ////////// dummyCycles
-                                                    0,                                  ////////// numOfCycles
-                                                    (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                    (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                    ~0x01u,                             ////////// paramValid
-                                                    0,                                  ////////// inputAddrFlag
-                                                    uint.MaxValue                       ////////// opWaitTime 
+                                                    1,                                  ////////// addressByteCnt
+                                                    0,                                  ////////// mode
+                                                    0,                                  ////////// dummyClocks
+                                                    (uint)eAlgoIssiCmd.RDSR,            ////////// statusCheckCmd
+                                                    (uint)eAlgoIssiCmd.WREN,            ////////// writeEnableCmd
+                                                    ~0x01u,                             ////////// statusCheckMask
+                                                    0,                                  ////////// statusCheckExp
+                                                    uint.MaxValue                       ////////// statusCheckError
                                                     );
                                 spiApiResponse tResponseR = _api.WriteRegister(tSqCmdParaR, this.IssiReadRegister, 1);
                                 if (tResponseR.Fail)
@@ -252,14 +252,14 @@ namespace DorvaTix.SuperAlgo
                                                     1,                                  ////////// cmdBusMode
                                                     1,                                  ////////// addrBusMode
                                                     1,                                  ////////// dataBusMode
-                                                    (uint)eTransferPhases.DATAOUTPUT,   ////////// transferPhase
-                                                    0,                                  ////////// dummyCycles
-                                                    0,                                  ////////// numOfCycles
-                                                    (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                    (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                    ~0x01u,                             ////////// paramValid
-                                                    0,                                  ////////// inputAddrFlag
-                                                    uint.MaxValue                       ////////// opWaitTime 
+                                                    1,                                  ////////// addressByteCnt
+                                                    0,                                  ////////// mode
+                                                    0,                                  ////////// dummyClocks
+                                                    (uint)eAlgoIssiCmd.RDSR,            ////////// statusCheckCmd
+                                                    (uint)eAlgoIssiCmd.WREN,            ////////// writeEnableCmd
+                                                    ~0x01u,                             ////////// statusCheckMask
+                                                    0,                                  ////////// statusCheckExp
+                                                    uint.MaxValue                       ////////// statusCheckError
                                                     );
                                 spiApiResponse tResponseE = _api.WriteRegister(tSqCmdParaE, this.IssiExtReadRegister, 1);
                                 if (tResponseE.Fail)
@@ -283,14 +283,14 @@ namespace DorvaTix.SuperAlgo
                                                     1,                                  ////////// cmdBusMode
                                                     1,                                  ////////// addrBusMode
                                                     1,                                  ////////// dataBusMode
-                                                    (uint)eTransferPhases.DATAOUTPUT,   ////////// transferPhase
-                                                    0,                                  ////////// dummyCycles
-                                                    0,                                  ////////// numOfCycles
-                                                    (uint)eModeSel.EnMode_2,            ////////// modeSel
-                                                    (uint)eLfsmMode.Serial,             ////////// lfsmMode
-                                                    ~0x01u,                             ////////// paramValid
-                                                    0,                                  ////////// inputAddrFlag
-                                                    uint.MaxValue                       ////////// opWaitTime 
+                                                    1,                                  ////////// addressByteCnt
+                                                    0,                                  ////////// mode
+                                                    0,                                  ////////// dummyClocks
+                                                    (uint)eAlgoIssiCmd.RDSR,            ////////// statusCheckCmd
+                                                    (uint)eAlgoIssiCmd.WREN,            ////////// writeEnableCmd
+                                                    ~0x01u,                             ////////// statusCheckMask
+                                                    0,                                  ////////// statusCheckExp
+                                                    uint.MaxValue                       ////////// statusCheckError
                                                     );
 
                                 uint tData = _api.ReverseEndian(this.AutoBootReg);

@@ -168,9 +168,9 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             if (StdParameters.UniqueId != null && StdParameters.UniqueId.Length > 0)
                 unique = FpgaApi.CreateStringFromBuffer("", StdParameters.UniqueId);
           
-            var x = new Status<string>(unique);
-            var y = new AlgoInfo();
-            var payload = new DriverSubDevice<int, Status<string>, AlgoInfo>(1, x, y);
+            var deviceInfo = new Status<string>(unique);
+            var algoInfo = new AlgoInfo();
+            var payload = new DriverSubDevice<int, Status<string>, AlgoInfo>(1, deviceInfo, algoInfo);
             return JsonConvert.SerializeObject(payload);
         }
 
