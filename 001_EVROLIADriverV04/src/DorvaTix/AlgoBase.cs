@@ -212,9 +212,7 @@ namespace DorvaTix
         #region Validate
         public virtual bool Validate(ref Collection<DriverValidationError> errors)
         {
-            var hasError = false;
-
-            return hasError;
+            return false;
         }
 
         public bool ValidateOperations(ref Collection<DriverValidationError> errors,
@@ -256,8 +254,7 @@ namespace DorvaTix
         #region Test, not supported (custom algo customer specific)
         public virtual bool Test(ref Collection<DriverValidationError> errors)
         {
-            var hasError = false;
-            return hasError;
+            return false;
         }
         #endregion
 
@@ -470,14 +467,12 @@ namespace DorvaTix
 
         public List<uint> CreateAdapterListFromAdapterString(string adapterListString)
         {
-            string adapterListStringToBeExtracted = "";
             string[] splitedAdapterListString = new string[] { };
             List<uint> adapterIdList = new List<uint>();
 
             if (!String.IsNullOrEmpty(adapterListString))
             {
-                adapterListStringToBeExtracted = adapterListString;
-                splitedAdapterListString = adapterListStringToBeExtracted.Split(',');
+                splitedAdapterListString = adapterListString.Split(',');
             }
 
             int count = splitedAdapterListString.Length;
@@ -494,14 +489,12 @@ namespace DorvaTix
 
         public List<string> CreatePartNamesListFromPartNamesString(string partNamesString)
         {
-            string partNamesStringToBeExtracted = "";
             string[] splitedPartNamesString = new string[] { };
             List<string> partNamesList = new List<string>();
 
             if (!String.IsNullOrEmpty(partNamesString))
             {
-                partNamesStringToBeExtracted = partNamesString;
-                splitedPartNamesString = partNamesStringToBeExtracted.Split(',');
+                splitedPartNamesString = partNamesString.Split(',');
             }
 
             int count = splitedPartNamesString.Length;

@@ -277,7 +277,6 @@ namespace AlgoApi
         /// </summary>
         public bool WaitForSmNotBusyStatus(uint initTimeoutMs, out uint statusValue)
         {
-            var timeout = (long)initTimeoutMs;
             _timer.Restart();
 
             do
@@ -290,7 +289,7 @@ namespace AlgoApi
                 }
 
                 // Check for timeout - measuring ms that a status check is failing.
-                if (_timer.ElapsedMilliseconds > timeout)
+                if (_timer.ElapsedMilliseconds > initTimeoutMs)
                 {
                     _timer.Stop();
                     return true;
@@ -378,11 +377,9 @@ namespace AlgoApi
             _status_finished_mask.Write(command.StatusCheckMask);      // Runtime State Machine - Busy Mask applied for check
             _status_error_mask.Write(command.StatusCheckError);       // Runtime State Machine - Error Mask applied for check
 
-            uint temp = 0x0101;
-            _dummyCntDataWidth.Write(temp);
+            _dummyCntDataWidth.Write(0x0101);
 
-            temp = 0x0100_0100 | byteCount;
-            _addrAndMode_WidthAndCntReg.Write(temp);
+            _addrAndMode_WidthAndCntReg.Write(0x0100_0100 | byteCount);
 
             _address_in_reg.Write(value);
 
@@ -675,8 +672,6 @@ namespace AlgoApi
                 result.ResponseString = "Error in expected modulo of page size";
             }
 
-            var totalSlice = numberOfSlices;
-
             ResetCommandInterface();
 
             uint temp = 0xFFFF0000 & (command.Dummy << 16);
@@ -698,7 +693,7 @@ namespace AlgoApi
             // setup offset
             _address_in_reg.Write(memorySliceOffSet * pageSize);
             _spi_page_size.Write(pageSize);         //
-            _spi_page_count.Write(totalSlice);      // Read 16 pages each Cmd_issue, 128 max for 4K page
+            _spi_page_count.Write(numberOfSlices);      // Read 16 pages each Cmd_issue, 128 max for 4K page
 
             _spi_read_bytes.Write(BitReset);
             _control_reg.WriteBitMask(0, _smRdWrtBit, _BitCntOfTwo);
@@ -721,8 +716,7 @@ namespace AlgoApi
         /// <param name="data">Buffer with data that will be programmed into Memory</param>
         public void SetTargetData(long dataLength, byte[] data)
         {
-            int value = (int)dataLength;
-            _dutData.WriteToDuts(new int[] { _dut.Id }, data, value);
+            _dutData.WriteToDuts(new int[] { _dut.Id }, data, (int)dataLength);
         }
         #endregion
 

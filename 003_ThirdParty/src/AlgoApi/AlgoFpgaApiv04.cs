@@ -220,8 +220,6 @@ namespace AlgoApi
             spiApiResponse r = new spiApiResponse();
             r.Fail = false;
 
-            uint pages = numberOfSlices;
-
             if((pageSize % 4) != 0)
             {
                 r.Fail = true;
@@ -248,7 +246,7 @@ namespace AlgoApi
 
             _address_in_reg.Write(memorySliceOffSet * pageSize);
             _spi_page_size.Write(pageSize);
-            _spi_page_count.Write(pages);
+            _spi_page_count.Write(numberOfSlices);
             _pageSizeIncrement.Write(pageSizeInc);
 
             _spi_read_bytes.Write(0); //not applicable so set zero
@@ -415,7 +413,6 @@ namespace AlgoApi
             r.Fail = false;
 
             _currentDevAddress = address;
-            uint addressValue = (uint)address;
 
             if ((pageLength % 4) != 0)
             {
@@ -436,7 +433,7 @@ namespace AlgoApi
             commandAndAdress |= (command.AddrBusWidth & 0x0F) << 8;
             _addrAndMode_WidthAndCntReg.Write(commandAndAdress);
 
-            _address_in_reg.Write(addressValue);
+            _address_in_reg.Write((uint)address);
             _spi_page_count.Write((uint)numberOfPages);
 
             _spi_page_size.Write((uint)pageLength);

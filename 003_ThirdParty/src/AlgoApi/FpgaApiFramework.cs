@@ -27,8 +27,7 @@ namespace AlgoApi
         {
             get
             {
-                Assembly m_assem = Assembly.GetExecutingAssembly();
-                return m_assem.GetManifestResourceStream("qSpiApi.system.bit");
+                return Assembly.GetExecutingAssembly().GetManifestResourceStream("qSpiApi.system.bit");
             }
         }
         public string[] PinResourceFilter

@@ -229,8 +229,7 @@ namespace DorvaTix.StdOperations
 
             //Generate HMAC Signature using the root key - OpCode/ Command Type / Counter Address / Reserved
             byte[] hmacMessage = { opCode, cmdType, counterAddress, reserved };
-            byte[] keyByte = key;
-            byte[] HMAC_Signature_Root_Key = getHmacSha256(hmacMessage, keyByte);
+            byte[] HMAC_Signature_Root_Key = getHmacSha256(hmacMessage, key);
 
             //Populate the command data array
             rpmcCommandWriteKeyData[0] = cmdType;
@@ -297,9 +296,7 @@ namespace DorvaTix.StdOperations
         {
             using (var hmac = new HMACSHA256(key))
             {
-                var hash = hmac.ComputeHash(message);
-
-                return hash;
+                return hmac.ComputeHash(message);
             }
         }
 

@@ -163,8 +163,7 @@ namespace DorvaTix.StdOperations
         {
             using (var hmac = new HMACSHA256(keyByte))
             {
-                var hash = hmac.ComputeHash(message);
-                return hash;
+                return hmac.ComputeHash(message);
             }
         }
 

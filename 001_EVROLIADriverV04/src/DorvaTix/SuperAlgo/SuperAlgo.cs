@@ -25,8 +25,7 @@ namespace DorvaTix.SuperAlgo
     {
         //********************************** Continuity Test ********************************** 
       
-        bool smErrorFlag = false;
-        return smErrorFlag;
+        return false;
     }
 
 

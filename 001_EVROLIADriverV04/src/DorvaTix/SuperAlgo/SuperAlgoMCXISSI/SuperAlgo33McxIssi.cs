@@ -108,7 +108,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             SQspiCommandParameters fastProg = new SQspiCommandParameters("Page Programming", 0x02, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0, 0xFF); //Program Page = 256 bytes
             Dictionary<string, string> parameters;
 
-            SuperAlgoParameter parameter = new SuperAlgoParameter(this)
+            StdParameters = new SuperAlgoParameter(this)
             {
                 DutId = DutId,
                 PageSize = PageSize,
@@ -129,8 +129,6 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                 Issi25RegisterDefault = new byte[] { 0x00, 0x01, 0x00, 0xE0, 0x00 },
                 Issi25RegisterMask = new byte[] { 0xFC, 0xF1, 0xFF, 0xE0, 0xFF }
             };
-
-            StdParameters = parameter;
 
             //4194304 = 4 MBytes
             parameters = new Dictionary<string, string>
