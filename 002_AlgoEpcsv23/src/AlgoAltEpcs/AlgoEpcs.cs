@@ -81,7 +81,7 @@ namespace AlgoAltEpcs
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
 
-            SQspiCommandParameters statusReadParameters = new SQspiCommandParameters("Fast Read",
+            SQspiCommandParameters fastReadParameters = new SQspiCommandParameters("Fast Read",
                 0x0B,       //Fast Read command
                 1,          //cmdWidth
                 1,          //dataWidth
@@ -126,7 +126,7 @@ namespace AlgoAltEpcs
             IDictionary<string, string> options = new Dictionary<string, string>();
             options.Add("MaxSubRangeSize", "4194304");
 
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, options, FpgaApiV04, Parameters, statusReadParameters, writePage);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, options, FpgaApiV04, Parameters, fastReadParameters, writePage);
             MemoryRegions.Add(FlashCrc32);
 
             // Other methods within this driver use this details

@@ -48,7 +48,7 @@ namespace DorvaTix.SuperAlgo
                 WinbondClearStatusRegister();
                 return;
             }
-            throw new ViperException(ErrorCodes.ApiParameter, string.Format(" No device selected to write Register.", new Object[] { }));
+            throw new ViperException(ErrorCodes.ApiParameter, string.Format(" No device selected to write Register."));
         }
 
         public void MacronixClearStatusRegister()
