@@ -36,6 +36,28 @@ public class JobTests
         Assert.All(back.Skip(image.Length), b => Assert.Equal(0xFF, b));
     }
 
+    private static readonly object ConsoleLock = new object();
+
+    /// <summary>What the run writes to the console, where the algorithms log; one capture at a time.</summary>
+    internal static string ConsoleOutput(Action run)
+    {
+        lock (ConsoleLock)
+        {
+            var console = new StringWriter();
+            var previous = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+            return console.ToString();
+        }
+    }
+
     [Theory]
     [InlineData("SuperAlgo", "MX25V1645F")]
     [InlineData("SuperAlgo", "W25Q16JV")]
@@ -145,7 +167,8 @@ public class JobTests
         Assert.False(Runner("SuperAlgo", "empty").EmptySocket());
         Assert.True(Runner("SuperAlgo", "W25Q16JV").EmptySocket());
         Assert.False(Runner("AlgoEpcs", "empty").EmptySocket());
-        Assert.False(Runner("AlgoEpcs", "empty").Continuity());
+        Assert.Contains("Continuity FAIL, on following pins:\n    DUT 1:EX9 - D0\n    DUT 1:EX10 - D1",
+            ConsoleOutput(() => Assert.False(Runner("AlgoEpcs", "empty").Continuity())));
         Assert.True(Runner("AlgoEpcs", "EPCS16").Continuity());
 
         var socket = new SimulatedSocket("EPCS16");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Formats.Asn1;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -36,18 +35,7 @@ public class SecurityTests
         setup.Run();
         Assert.Equal(Enumerable.Range(0, 32).Select(i => (byte)i), runner.Socket.Flash.RootKeys[0]);
 
-        var console = new StringWriter();
-        var previous = Console.Out;
-        Console.SetOut(console);
-        try
-        {
-            setup.Run();
-        }
-        finally
-        {
-            Console.SetOut(previous);
-        }
-        Assert.Contains("Root Key is already set", console.ToString());
+        Assert.Contains("Root Key is already set", JobTests.ConsoleOutput(setup.Run));
     }
 
     [Fact]

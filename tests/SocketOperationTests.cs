@@ -143,6 +143,20 @@ public class SocketOperationTests
     }
 
     [Fact]
+    public void ReadDataRefusesAPageSizeNotAMultipleOfFourWithoutReading()
+    {
+        var socket = new SimulatedSocket("W25Q16JV");
+        var api = PoweredApi(socket);
+        new Random(3).NextBytes(socket.Flash.Memory.AsSpan(0, 12));
+        var read = new SQspiCommandParameters("Read", 0x03, 1, 1, 1, 3, 0, 0);
+        byte[] data = new byte[12];
+
+        Assert.True(api.ReadData(read, 0, 2, 6, 6, data, 500).Fail);
+        Assert.True(((IAlgoApi)api).ReadData(read, 0, 2, 6, data, 500).Fail);
+        Assert.All(data, b => Assert.Equal(0, b));
+    }
+
+    [Fact]
     public void StatusRegisterWritesVerifiesAndReads()
     {
         var socket = new SimulatedSocket("EPCS16");

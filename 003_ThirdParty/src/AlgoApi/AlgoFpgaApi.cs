@@ -670,6 +670,7 @@ namespace AlgoApi
             {
                 result.Fail = true;
                 result.ResponseString = "Error in expected modulo of page size";
+                return result;
             }
 
             ResetCommandInterface();
@@ -1288,7 +1289,7 @@ namespace AlgoApi
                    ((val & 0xFF000000) >> 24);
 
 
-            for (var i = 0; i < val; i++)
+            for (long i = 0; i < 225L * val; i++)
             {
                 if ((val & 0x00000001) == 0x00000001)
                 {

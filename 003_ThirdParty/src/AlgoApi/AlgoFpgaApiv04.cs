@@ -224,6 +224,7 @@ namespace AlgoApi
             {
                 r.Fail = true;
                 r.ResponseString = ("Error in expected modulo of page size");
+                return r;
             }
 
 

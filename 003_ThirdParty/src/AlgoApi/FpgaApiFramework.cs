@@ -109,6 +109,7 @@ namespace AlgoApi
                 {
                     stringBuilderConti.AppendLine(String.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(pin.PinName)));
                 }
+                Console.Write(stringBuilderConti.ToString());
                 return true;
             }
             return false;
