@@ -32,10 +32,10 @@ public class SecurityTests
         var (runner, algo) = PoweredAlgo();
         var setup = new RpmcSetup(algo.FpgaApiV04, new StdSpiAlgorithmSettings());
 
-        setup.Run();
+        Assert.Contains("Passed to set new Root Key - Status:0x80 ", JobTests.ConsoleOutput(setup.Run));
         Assert.Equal(Enumerable.Range(0, 32).Select(i => (byte)i), runner.Socket.Flash.RootKeys[0]);
 
-        Assert.Contains("Root Key is already set", JobTests.ConsoleOutput(setup.Run));
+        Assert.Contains("Root Key is already set - Status:0x02 ", JobTests.ConsoleOutput(setup.Run));
     }
 
     [Fact]

@@ -141,11 +141,11 @@ namespace DorvaTix.StdOperations
             }
             else if(rd[0] == 0x02)
             {
-                Logger.Info(_api.CreateStringFromBuffer(" Root Key is already set - Status:0x{0:X2} ", rd));
+                Logger.Info(_api.CreateStringFromBuffer(string.Format(" Root Key is already set - Status:0x{0:X2} ", rd[0]), rd));
             }
             else if (rd[0] == 0x80)
             {
-                Logger.Info(_api.CreateStringFromBuffer(" Passed to set new Root Key - Status:0x{0:X2} ", rd));
+                Logger.Info(_api.CreateStringFromBuffer(string.Format(" Passed to set new Root Key - Status:0x{0:X2} ", rd[0]), rd));
             }
 
 
